@@ -1,0 +1,9 @@
+namespace Communication
+{
+    /// <summary>
+    /// Declares no members.
+    /// </summary>
+    public class Mailer
+    {
+    }
+}
