@@ -185,10 +185,17 @@ namespace CalreLix
 
         static void SetRights(string lockFile)
         {
-            FileInfo fInfo = new FileInfo(lockFile);
-            FileSecurity fSecurity = fInfo.GetAccessControl();
-            fSecurity.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), FileSystemRights.FullControl, InheritanceFlags.None, PropagationFlags.InheritOnly, AccessControlType.Allow));
-            fInfo.SetAccessControl(fSecurity);
+            try
+            {
+                FileInfo fInfo = new FileInfo(lockFile);
+                FileSecurity fSecurity = fInfo.GetAccessControl();
+                fSecurity.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), FileSystemRights.FullControl, InheritanceFlags.None, PropagationFlags.InheritOnly, AccessControlType.Allow));
+                fInfo.SetAccessControl(fSecurity);
+            }
+            catch (PlatformNotSupportedException ex)
+            {
+                WriteToLog("Can not set rights of the lock file. " + ex.Message);
+            }
         }
         static bool CopyOneFile(FileInfo file, string destPath)
         {
