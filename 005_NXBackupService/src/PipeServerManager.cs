@@ -26,9 +26,9 @@ namespace NXBackupService
             ServiceContract.Resume += DoResume;
             ServiceContract.ThrottlePing += DoThrottlePing;
             ServiceContract.StartUpdate += SystemUpdater.StartUpdate;
-            _host = new ServiceHost(typeof(ServiceContract), new Uri("net.pipe://localhost/garsalix/"));
+            _host = new ServiceHost(typeof(ServiceContract), new Uri(ServiceContract.Host));
             _host.Faulted += HostOnFaulted;
-            _host.AddServiceEndpoint(typeof(IServiceContract), new NetNamedPipeBinding(), "NXPackupServicePipes");
+            _host.AddServiceEndpoint(typeof(IServiceContract), ServiceContract.CreateBinding(), ServiceContract.PipeName);
             _host.Open();
         }
 
@@ -136,7 +136,7 @@ namespace NXBackupService
         {
             try
             {
-                if (Configuration.GetUserConfiguration(userConfigPath).ProgressSituation.Status == BaseStatus.Paused)
+                if (Configuration.GetUserConfiguration(userConfigPath).ProgressSituation.Status == BaseStatus.Pause)
                 {
                     LogWriter.LogEntry("Resume backup", LogDetailLevel.Always);
                     DoBackup(0, userConfigPath);

@@ -19,6 +19,13 @@ namespace Communication.WCF
         /// </summary>
         public const string PipeName = "BrasaToServicePipes";
         public const string PipeHost = "net.pipe://localhost/garsalix/";
+        /// <summary>
+        /// Under Mono a net.pipe channel cannot carry the duplex session, so there the service and
+        /// WCFClient use TCP on 127.0.0.1; on Windows the named pipe stays.
+        /// </summary>
+        public static readonly bool OnMono = Type.GetType("Mono.Runtime") != null;
+        public static readonly string Host = OnMono ? "net.tcp://127.0.0.1:8733/garsalix/" : PipeHost;
+        public static System.ServiceModel.Channels.Binding CreateBinding() { return OnMono ? (System.ServiceModel.Channels.Binding)new NetTcpBinding() : new NetNamedPipeBinding(); }
         static readonly List<User> Users = new List<User>();
         private static User _user;
 

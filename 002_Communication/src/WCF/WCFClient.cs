@@ -12,13 +12,22 @@ namespace Communication.WCF
     public class WCFClient : DuplexClientBase<IServiceContract>
     {
         public WCFClient(InstanceContext callbackContext) 
-            : base(callbackContext, new NetNamedPipeBinding(), new EndpointAddress(ServiceContract.PipeHost + ServiceContract.PipeName))
+            : base(callbackContext, ServiceContract.CreateBinding(), new EndpointAddress(ServiceContract.Host + ServiceContract.PipeName))
         {
         }
 
         public new void Open()
         {
             base.Open();
+        }
+
+        /// <summary>
+        /// Under Mono closing the duplex TCP channel never completes (it waits out the timeout and
+        /// throws), so there the channel is aborted.
+        /// </summary>
+        public new void Close()
+        {
+            if (ServiceContract.OnMono) Abort(); else base.Close();
         }
 
         /// <summary>
