@@ -365,7 +365,7 @@ namespace Backup
                             item.Type = BackupItemType.NetworkDrive;
 
                             // Get the path of the UNC drive (that way we can read windows name instead of network name.
-                            string path = MappedFolder.GetUNCPath(drive.Name.Replace(@"\", ""));
+                            string path = NetworkDriveStaticClass.GetUNCPath(drive.Name.Replace(@"\", ""));
                             if (string.IsNullOrEmpty(path))
                             {
                                 item.IsEnabled = false;
