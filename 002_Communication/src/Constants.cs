@@ -43,7 +43,8 @@ namespace Communication {
         ClientFull,
         Client,
         Backup,
-        Exclusions
+        Exclusions,
+        PlacesSelection = Exclusions
     }
 
     /// <summary>
@@ -56,6 +57,12 @@ namespace Communication {
         Error,
         WrongPas,
         PasswordEmpty,
-        LicenseFull
+        LicenseFull,
+        LicenseExpired,
+        InstallationIdentifyUsed,
+        Empty,
+        InstallationIdentifyFailed = OK,
+        ServerFail = ServerOff,
+        NoRoomForEndpointInstallationInLicense = LicenseFull
     }
 }

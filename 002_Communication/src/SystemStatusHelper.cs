@@ -346,7 +346,13 @@ namespace Communication
             Inactive = 0,
             Ok = 1,
             Warning = 2,
-            Error = 3
+            Error = 3,
+            Idle = 4,
+            NoBackup = 5,
+            Stopped = 6,
+            Blocked = 7,
+            LoggedOut = 8,
+            LoginIssue = 9
         }
     }
 }

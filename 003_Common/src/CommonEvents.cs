@@ -128,7 +128,7 @@ namespace Common
             if (ChangeTrayIcon != null)
                 ChangeTrayIcon(icon);
         }
-        public static void FireCommonDialog(string message, DialogType type)
+        public static void FireCommonDialog(string message, DialogType type = DialogType.Info)
         {
             if (ShowDialog != null)
                 ShowDialog(message, type);
@@ -170,7 +170,10 @@ namespace Common
         {
             Info,
             Warning,
-            Error
+            Error,
+            YesNo,
+            Question,
+            TwoButtons
         }
     }
 }

@@ -14,6 +14,13 @@ namespace Common
         MacOS = 11,
         iOS = 12,
         Android = 21,
-        Linux = 31
+        Linux = 31,
+
+        None = -1,
+        Computer = AD,
+        NotInAdComputer = Windows,
+        MacBook = MacOS,
+        iPhone = iOS,
+        Ubuntu = Linux
     }
 }

@@ -23,6 +23,12 @@ namespace Common
         VerFileUploading = 4,
         Finish = 5,
         Error = 6,
+        Unknown = 7,
+        Checking = BlocksPostCheck,
+        Uploading = VerFileUploading,
+        Completed = Finish,
+        Done = 8,
+        Failed = Error,
     }
 
     /// <summary>
@@ -58,7 +64,12 @@ namespace Common
         /// connection to the server.
         /// </summary>
         NoConnectionToServer = 8,
-        NoInternetConnection = 32
+        NoInternetConnection = 32,
+        Ok = ConnectionOk,
+        Slow = ConnectionSlow,
+        SlowConnection = ConnectionSlow,
+        Unavailable = NoConnectionToServer,
+        Offline = NoInternetConnection
     }
 
     public enum ServerResponseFileTypes
@@ -73,7 +84,13 @@ namespace Common
         video = 4,
         others = 5,
         total_used = 6,
-        total_files_count = 7
+        total_files_count = 7,
+        currentOverall = 8,
+        BackupUsage = 9,
+        BackupFreeSpace = 10,
+        TotalStoredFilesCount = 11,
+        NONE = 12,
+        BROWSER = 13
     }
 
     public enum WindowsVersionType

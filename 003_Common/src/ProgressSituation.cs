@@ -26,7 +26,9 @@ namespace Common
             RestoreCanceled,
             Canceling,
             Error,
-            Pause
+            Pause,
+            BackupOperation = BackupInProgress,
+            RestoreOperation = RestoreInProgress
         }
 
         public enum ServiceStatus
@@ -34,7 +36,18 @@ namespace Common
             Idle,      //we have nothing to do so we done with it - files are synchronized
             Pause,      //the user pressed the button (pause) and we are not waiting event. We are waiting any command from user
             Backup,    //we have something to compare
-            Restore    //we have something to do with files we compare earlier
+            Restore,    //we have something to do with files we compare earlier
+            empty,
+            Paused = Pause,
+            WorkerActive = Backup,
+            Running = Backup,
+            InProgress = Backup,
+            BackupingFiles = Backup,
+            start = Backup,
+            RunningRestore = Restore,
+            RestoreInProgress = Restore,
+            RestoreRun = Restore,
+            RestoringFiles = Restore
         }
 
         public bool IsServiceIdle => Status == ServiceStatus.Idle;

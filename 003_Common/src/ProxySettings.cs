@@ -159,7 +159,10 @@ namespace Common
         {
             OffProxy = 0,
             SystemProxy = 1, 
-            ManualProxy = 2 
+            ManualProxy = 2,
+            None = OffProxy,
+            Auto = SystemProxy,
+            Manual = ManualProxy
         }
 
         public void ResetProxy()

@@ -38,6 +38,11 @@ namespace Common.Backup
         NetworkFile,
 
         Device = 110,
+
+        NetworkDrive = NetworkHardDrive,
+        BackupFolder = Folder,
+        SyncthingBackup = 111,
+        VirtualFolder = 112,
     }
 
     /// <summary>
@@ -55,6 +60,15 @@ namespace Common.Backup
         AccessDenied = 8,
         UnZipError = 9,
         ConnectionLost = 404,
+        AuthenticationFailed = Unauthorized,
+        RetryNeeded = 10,
+        NoInternetConnection = 11,
+        TooManyFiles = 12,
+        UnKnown = General,
+        Size_Error = 13,
+        Backup_Fail = 14,
+        Connection_Closed = 15,
+        FileBlock_Corrupt = 16,
     }
 
     /// <summary>
@@ -64,6 +78,11 @@ namespace Common.Backup
     {
         RestoreBoth,
         DeletedOnly,
-        NotDeletedOnly
+        NotDeletedOnly,
+        AllFiles = RestoreBoth,
+        DeletedFiles = DeletedOnly,
+        RestorableFiles = NotDeletedOnly,
+        OnlyExisting = NotDeletedOnly,
+        Nothing
     }
 }

@@ -4,7 +4,7 @@ using System.Runtime.CompilerServices;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using Common.Logger;
-using Common.Systems.Configuration;
+using static Common.Systems.Configuration;
 using Common.Util;
 
 namespace Common.FileOperations
@@ -42,6 +42,10 @@ namespace Common.FileOperations
             catch (UnauthorizedAccessException e)
             {
                 throw new Exception("Unable to access the Programdata -directory, error:" + e.Message, e);
+            }
+            catch (PlatformNotSupportedException)
+            {
+                // No access control lists under Mono: the folder is used as the file system allows.
             }
         }
 
@@ -144,6 +148,10 @@ namespace Common.FileOperations
                 catch (UnauthorizedAccessException e)
                 {
                     throw new Exception("Unable to access the User\\AppData -directory, error:" + e.Message, e);
+                }
+                catch (PlatformNotSupportedException)
+                {
+                    // No access control lists under Mono: the folder is used as the file system allows.
                 }
 
             }
@@ -576,7 +584,7 @@ namespace Common.FileOperations
             FileMode fileMode;
             if (fileAccess == FileAccess.Read)
             {
-                fileMode = Values.IsService ? FileMode.Open : FileMode.OpenOrCreate;
+                fileMode = IsService ? FileMode.Open : FileMode.OpenOrCreate;
             }
             else
             {
@@ -812,16 +820,16 @@ namespace Common.FileOperations
 
         private bool IsPathLogPath(string path)
         {
-            if (path == GetLogFileName(Values.IsService))
+            if (path == GetLogFileName(IsService))
                 return true;
-            string d = GetLogFileName(Values.IsService);
+            string d = GetLogFileName(IsService);
             d = d.Substring(0, d.LastIndexOf("."));
             return path.Substring(0, path.LastIndexOf(".") - 1) == d;
         }
 
         private string GetNewLogPath(string path)
         {
-            if (path == GetLogFileName(Values.IsService))
+            if (path == GetLogFileName(IsService))
                 return path.Substring(0, path.LastIndexOf(".")) + "2.log";
             int num;
             if (int.TryParse(path.Substring(path.LastIndexOf(".") - 1, 1), out num) && num < 9)

@@ -37,7 +37,7 @@ namespace Common.Logger
         /// <summary>
         /// Same mapping as Log, with the exception text appended.
         /// </summary>
-        public static void Log(string error, Exception ex, ErrorLevel level)
+        public static void Log(string error, Exception ex, ErrorLevel level = ErrorLevel.Error)
         {
             var detailLevel = LogDetailLevel.General;
             switch (level)

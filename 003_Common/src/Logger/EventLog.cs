@@ -10,7 +10,9 @@ namespace Common.Logger
         Info = 0,
         Warning = 1,
         Error = 2,
-        Stopper = 3
+        Stopper = 3,
+        Critical = 4,
+        Debug = -1
     }
 
     public enum LogDetailLevel
@@ -20,7 +22,29 @@ namespace Common.Logger
         /// </summary>
         Important = 1,
         General = 2,
-        Trivial = 3
+        Trivial = 3,
+
+        // The other parts name the same three levels in their own words.
+        Always = Important,
+        Critical = Important,
+        Error = Important,
+        Errors = Important,
+        ERR = Important,
+        Exception = Important,
+        High = Important,
+        Minimal = Important,
+        Medium = General,
+        Normal = General,
+        Simple = General,
+        Quite = General,
+        Low = Trivial,
+        Detail = Trivial,
+        Detailed = Trivial,
+        Debug = Trivial,
+        Verbose = Trivial,
+        Full = Trivial,
+        Total = Trivial,
+        Breaks = Trivial
     }
 
     public enum LogEntryType
@@ -42,6 +66,9 @@ namespace Common.Logger
 
         FileNotFound = 10,
         FileNotChanged,
-        NotSupported
+        NotSupported,
+        Error = BackupError,
+        Restore = StartingRestore,
+        FileExistAfterRestore
     }
 }

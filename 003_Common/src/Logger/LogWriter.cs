@@ -52,7 +52,7 @@ namespace Common.Logger
         /// <summary>
         /// Entries above the configured detail level are dropped; lower numbers are more important.
         /// </summary>
-        public static void LogEntry(string entry, LogDetailLevel detailLevel)
+        public static void LogEntry(string entry, LogDetailLevel detailLevel = LogDetailLevel.General)
         {
             if (string.IsNullOrEmpty(entry))
                 return;
@@ -184,7 +184,7 @@ namespace Common.Logger
                     {
                         if (!File.Exists(_logFileName))
                             continue;
-                        extensionlessFileName = Path.Combine(Path.GetDirectoryName(_logFileName), Path.GetFileNameWithoutExtension(_logFileName));
+                        extensionlessFileName = Path.GetDirectoryName(_logFileName) + "\\" + Path.GetFileNameWithoutExtension(_logFileName);
                         lastNum = GetLastOldLogNum(extensionlessFileName);
                     }
 

@@ -8,6 +8,7 @@ namespace Common.Systems
         /// Numbering starts at 1, so the default value 0 is not a named license type.
         /// </summary>
         LicenseEvaluate = 1,
-        LicensePurchase = 2
+        LicensePurchase = 2,
+        Trial = LicenseEvaluate
     }
 }

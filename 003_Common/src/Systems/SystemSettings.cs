@@ -9,9 +9,6 @@ using System.Threading;
 
 using Common.FileOperations;
 using Common.Logger;
-using Common.Encrypt;
-using Common.Manager;
-using Common.Security;
 
 
 namespace Common.Systems

@@ -6,7 +6,6 @@ using System.Security;
 using System.Security.Principal;
 
 using Common.Logger;
-using Common.Manager;
 
 namespace Common.Systems
 {

@@ -10,5 +10,10 @@ namespace Common.Systems
         RecoveryOngoing = 2,
         Warning = 3,
         Error = 4,
+        Colored = 5,
+        Main = NormalConnectionOk,
+        Normal = NormalConnectionOk,
+        Max = BackupOngoing,
+        Preparing = RecoveryOngoing,
     }
 }

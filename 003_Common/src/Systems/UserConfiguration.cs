@@ -49,7 +49,11 @@ namespace Common.Systems
             Ok = 1,
             WrongPass = 2,
             Deleted = 3,
-            Unavailable = 4
+            Unavailable = 4,
+            Active = Ok,
+            LoginOrPasswordNotMatch = WrongPass,
+            AccountDeleted = Deleted,
+            ServerAccessError = Unavailable
         }
 
         #endregion Enums

@@ -7,6 +7,10 @@ namespace Common.Util
         /// </summary>
         Off = 0,
         Continuous = 1,
-        Daily = 3
+        Daily = 3,
+        None = Off,
+        Regular = Continuous,
+        Permanent = Continuous,
+        Timed = Daily
     }
 }

@@ -248,7 +248,7 @@ namespace Common.Util
     /// <summary>
     /// Содержит функции безопасности: шифрование потоков и строк.
     /// </summary>
-    public class Security
+    public static class Security
     {
         public static string EncryptStream(Stream sInput, Stream sOutput, System.Security.SecureString key)
         {
@@ -386,7 +386,7 @@ namespace Common.Util
         /// </summary>
         private static readonly byte[] Entropy = Encoding.Unicode.GetBytes("xx0 IoLinker s4lT yy");
 
-        public static string EncryptSecureString(System.Security.SecureString input)
+        public static string EncryptSecureString(this System.Security.SecureString input)
         {
             if (input == null) return string.Empty;
             byte[] encryptedData = ProtectedData.Protect(
@@ -397,7 +397,7 @@ namespace Common.Util
 
         }
 
-        public static System.Security.SecureString DecryptSecureString(string encryptedData)
+        public static System.Security.SecureString DecryptSecureString(this string encryptedData)
         {
             if (string.IsNullOrEmpty(encryptedData)) return null;
             byte[] encryptedBytes = Convert.FromBase64String(encryptedData);
@@ -432,7 +432,7 @@ namespace Common.Util
         }
 
 
-        public static System.Security.SecureString ToSecureString(string input)
+        public static System.Security.SecureString ToSecureString(this string input)
         {
             if (string.IsNullOrEmpty(input))
                 return null;
@@ -446,7 +446,7 @@ namespace Common.Util
             return secure;
         }
 
-        public static string ToInsecureString(System.Security.SecureString input)
+        public static string ToInsecureString(this System.Security.SecureString input)
         {
             if (input == null) return string.Empty;
             string returnValue = string.Empty;

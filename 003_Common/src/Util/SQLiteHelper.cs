@@ -2,7 +2,6 @@ using Common.Backup;
 using Common.FileOperations;
 using Common.Logger;
 using Common.Systems;
-using Common.Systems.Task;
 using System;
 using System.Collections.Generic;
 using System.Data;

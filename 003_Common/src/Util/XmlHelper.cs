@@ -1,4 +1,3 @@
-using Common.Errors;
 using System.Xml;
 
 namespace Common.Util
