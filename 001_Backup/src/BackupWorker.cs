@@ -665,14 +665,14 @@ namespace Backup
 
                         // A lost connection stops this thread without removing the file from the
                         // pending list, so it is tried again later.
-                        if (deltaHandler.ErrorType == DeltaHandler.ErrorTypes.ConnectionLost)
+                        if (deltaHandler.ErrorType == FailedBackupErrorType.ConnectionLost)
                             break;
                     }
 
                     // Only reached after a successful upload, so ErrorType can only show a lost
                     // connection left from the handler's own state. The manager also waits while
                     // this flag is set.
-                    if (deltaHandler.ErrorType == DeltaHandler.ErrorTypes.ConnectionLost)
+                    if (deltaHandler.ErrorType == FailedBackupErrorType.ConnectionLost)
                     {
                         _isConnectionLostException = true;
                         WaitWhileConnectionLost();

@@ -8,7 +8,6 @@ using Common;
 using Common.Backup;
 using Common.FileOperations;
 using Common.Logger;
-using Common.Networking;
 using Common.Systems;
 using Common.Util;
 using Communication;
@@ -295,7 +294,7 @@ namespace Backup
                 BackupFolder backedUpFolder = folder.ItemsFetched ? folder : Server.GetFilesToRestore(folder);
                 // When the server is down, this waits and then tries again by recursion. The outer
                 // call still holds the null result, so it goes on to log the failure and return.
-                if (backedUpFolder == null && Server.LastErrorType == HttpErrorTypes.ServerNotAvailable)
+                if (backedUpFolder == null && Server.LastErrorType == FailedBackupErrorType.ConnectionLost)
                 {
                     WaitWhileConnectionLost();
                     if (CancelOrPause) return;
@@ -485,7 +484,7 @@ namespace Backup
                 // On pause the in-progress mark is cleared so the file is taken again when work
                 // resumes.
                 if (Pause) fileToBackup.OnRestore = false;
-            } while (thread.DeltaHandler.ErrorType != HttpErrorTypes.ServerNotAvailable);
+            } while (thread.DeltaHandler.ErrorType != FailedBackupErrorType.ConnectionLost);
         }
 
         private void RestoreOneFile(BackupThread thread)
@@ -568,7 +567,7 @@ namespace Backup
             {
                 _fileList.Remove(file);
             }
-            else if (thread.DeltaHandler.ErrorType == HttpErrorTypes.ServerNotAvailable)
+            else if (thread.DeltaHandler.ErrorType == FailedBackupErrorType.ConnectionLost)
             {
                 _isConnectionLostException = true;
                 // The file stays in the list with its in-progress mark cleared, so it is attempted

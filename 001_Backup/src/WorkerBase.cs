@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Threading;
 
 using Common.Systems;
-using Common.WorkingTime;
 using Communication;
 
 namespace Backup {

@@ -62,7 +62,7 @@ namespace Common.Backup
         ConnectionLost = 404,
         AuthenticationFailed = Unauthorized,
         RetryNeeded = 10,
-        NoInternetConnection = 11,
+        NoInternetConnection = ConnectionLost,
         TooManyFiles = 12,
         UnKnown = General,
         Size_Error = 13,
