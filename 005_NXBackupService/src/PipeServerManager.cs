@@ -136,7 +136,7 @@ namespace NXBackupService
         {
             try
             {
-                if (Configuration.GetUserConfiguration(userConfigPath).ProgressSituation.Status == BaseStatus.Pause)
+                if (Configuration.GetUserConfiguration(userConfigPath).ProgressSituation.Status == BaseStatus.Paused)
                 {
                     LogWriter.LogEntry("Resume backup", LogDetailLevel.Always);
                     DoBackup(0, userConfigPath);
