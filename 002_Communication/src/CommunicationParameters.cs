@@ -101,6 +101,10 @@ namespace Communication
                     rt = "&request=upload_block&name=" + s + "&size=";
                     break;
 
+                case RequestType.UploadDataBlocks:
+                    rt = "&request=upload_blocks";
+                    break;
+
                 case RequestType.BackupUploadFileVersion:
                     rt = "&request=upload_ver";
                     break;
@@ -153,6 +157,10 @@ namespace Communication
                     // additionalInfo is appended as whole key/value pairs with no name of its own.
                     // Encoding it would also escape its "=" and "&" separators.
                     rt = "&request=send_serial_numbers&" + s;
+                    break;
+
+                case RequestType.SendLogs:
+                    rt = "&request=send_logs";
                     break;
 
                 default:

@@ -32,7 +32,8 @@ namespace Communication {
         CheckVersion,
         GetSupportInfo,
         SendStatus,
-        SendSerialNumbers
+        SendSerialNumbers,
+        SendLogs
 
     }
 

@@ -10,7 +10,7 @@ using System.Threading;
 using Common;
 using Common.Backup;
 using Common.Logger;
-using Common.Systems.Configuration;
+using Common.Systems;
 using System.Collections.Generic;
 
 namespace Communication
@@ -30,9 +30,10 @@ namespace Communication
         public FailedBackupErrorType LastErrorType = FailedBackupErrorType.NoError;
 
         /// <summary>
-        /// InternetPing tries these addresses in order and stops at the first successful reply.
+        /// InternetPing tries these addresses in order and stops at the first successful reply
+        /// (SystemSettings.InternetPingAddresses, by default 8.8.8.8 and 8.8.4.4).
         /// </summary>
-        private static readonly string[] PingAddress = new[] { "8.8.8.8", "8.8.4.4" };
+        private static string[] PingAddress => Common.Systems.Configuration.System.InternetPingAddresses.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
         private readonly string _userAgentHeader = "Garsalix Windows Client / " + Common.Systems.Configuration.System.ClientVersion;
 
         private WebHeaderCollection _responseHeaders;
@@ -345,7 +346,7 @@ namespace Communication
                     LogWriter.LogEntry("Http transmission contained " + dataPartAtOnce.Length + " rows and we parsed together " + rowsAdded + " rows.", LogDetailLevel.Verbose);
 
                 // Reached only after every part was sent. Every error path skips this call.
-                ConnectionStatus.SetOK(false);
+                Configuration.ConnectionStatus.SetOK(false);
                 return HttpStatusCode.OK;
             }
             catch (WebException e)
@@ -464,7 +465,7 @@ namespace Communication
                     }
                     stream.Close();
                 }
-                ConnectionStatus.SetOK(false);
+                Configuration.ConnectionStatus.SetOK(false);
                 return HttpStatusCode.OK;
             }
             catch (WebException e)
@@ -566,7 +567,7 @@ namespace Communication
                             stream.Close();
                         }
                     }
-                    ConnectionStatus.SetOK(false);
+                    Configuration.ConnectionStatus.SetOK(false);
                     return HttpStatusCode.OK;
                 }
             }
@@ -738,7 +739,7 @@ namespace Communication
                     }
                 } while (finalPart);
 
-                ConnectionStatus.SetOK(false);
+                Configuration.ConnectionStatus.SetOK(false);
                 return HttpStatusCode.OK;
             }
             catch (WebException e)
@@ -898,7 +899,7 @@ namespace Communication
                     }
                 } while (finalPart);
 
-                ConnectionStatus.SetOK(false);
+                Configuration.ConnectionStatus.SetOK(false);
                 return HttpStatusCode.OK;
             }
             catch (WebException e)
@@ -993,7 +994,7 @@ namespace Communication
                     _responseHeaders = response.Headers;
                 }
 
-                ConnectionStatus.SetOK(false);
+                Configuration.ConnectionStatus.SetOK(false);
                 return HttpStatusCode.OK;
             }
             catch (WebException e)

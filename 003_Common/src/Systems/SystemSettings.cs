@@ -497,6 +497,12 @@ namespace Common.Systems
 
         public string ContactServer = Garsalix20ProductionServer;
 
+        /// <summary>
+        /// Comma-separated addresses pinged to tell a missing internet connection from a server
+        /// that is down.
+        /// </summary>
+        public string InternetPingAddresses = "8.8.8.8,8.8.4.4";
+
 
         #region AppSettings in XML File
 
@@ -525,6 +531,7 @@ namespace Common.Systems
         {
             XmlElement settingsRoot = root["Connecting"];
             Configuration.GetElementParameter(settingsRoot, ref ContactServer, "ContactServer", true);
+            Configuration.GetElementParameter(settingsRoot, ref InternetPingAddresses, "InternetPingAddresses", true);
             Configuration.GetElementParameter(settingsRoot, ref ADServerName, "ADServerName", true);
             Configuration.GetElementParameter(settingsRoot, ref ADCheckKey, "ADServerKey", true);
             
