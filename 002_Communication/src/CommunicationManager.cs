@@ -9,7 +9,6 @@ using System.ServiceModel;
 using System.Threading;
 using Common;
 using Common.Backup;
-using Common.DistributiveModel;
 using Common.FileOperations;
 using Common.Localization;
 using Common.Logger;

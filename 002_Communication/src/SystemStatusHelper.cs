@@ -17,14 +17,14 @@ namespace Communication
 
         private static ProgramStatusEnum _programStatus = ProgramStatusEnum.Ok;
 
-        public static bool ServerState => ConnectionStatus.IsOK;
+        public static bool ServerState => Common.Systems.Configuration.ConnectionStatus.IsOK;
 
         public static string ServerMessage
         {
             get
             {
                 var str = DictionaryHelper.TryGetDictionaryLine("StatusClient") + " ";
-                switch (ConnectionStatus.MyState)
+                switch (Common.Systems.Configuration.ConnectionStatus.MyState)
                 {
                     case ConnectionState.Slow:
                         str += DictionaryHelper.TryGetDictionaryLine("StatusTextSlowConnection");
@@ -42,7 +42,7 @@ namespace Communication
                 if (ServiceState)
                 {
                     str = str + " / " + DictionaryHelper.TryGetDictionaryLine("StatusService") + " ";
-                    switch (ConnectionStatus.ServiceState)
+                    switch (Common.Systems.Configuration.ConnectionStatus.ServiceState)
                     {
                         case ConnectionState.Ok:
                             str += DictionaryHelper.TryGetDictionaryLine("GeneralOk");
@@ -81,7 +81,7 @@ namespace Communication
             {
                 // With no positive space limit or no server connection, space always reports as
                 // fine and the limit shows as "∞".
-                if (CurrentUserConfiguration.PersonalSettings.LicenseSpace > 0 && ConnectionStatus.IsOK)
+                if (CurrentUserConfiguration.PersonalSettings.LicenseSpace > 0 && Common.Systems.Configuration.ConnectionStatus.IsOK)
                 {
                     // A negative used value is treated as not yet known, so statistics are
                     // requested before the text is built.

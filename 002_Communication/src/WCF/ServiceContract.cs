@@ -98,7 +98,7 @@ namespace Communication.WCF
             var client = System.ServiceModel.OperationContext.Current.GetCallbackChannel<IClientCallback>();
             var user = new User(client);
             Users.Add(user);
-            user.Callback.Message("ConnectStatus", ((int) ConnectionStatus.MyState).ToString() );
+            user.Callback.Message("ConnectStatus", ((int) Common.Systems.Configuration.ConnectionStatus.MyState).ToString() );
             _user = user;
             var i = 0;
             // The index advances only after a successful send; after Remove the same index already
@@ -190,7 +190,7 @@ namespace Communication.WCF
                 var me = Users[i];
                 try
                 {
-                    me.Callback.Message("ConnectStatus", ((int)ConnectionStatus.MyState).ToString());
+                    me.Callback.Message("ConnectStatus", ((int)Common.Systems.Configuration.ConnectionStatus.MyState).ToString());
                     i++;
                 }
                 catch (Exception ex)
