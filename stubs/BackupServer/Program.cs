@@ -22,7 +22,7 @@
 //   register_aduser      name, key -> as register, the directory key standing for the password
 //   register_device      clientId, device (DeviceInfo JSON; known DeviceID = that device, else a
 //                        new one), password (account word or a device's Pass)
-//                        -> settings JSON with "Device":{DeviceID,Pass,Name,DeviceType}
+//                        -> settings JSON with "Device" (as in Devices, with Pass)
 //   auth                 clientId, device, password (the device's Pass, or the account word for
 //                        the implicit device) -> ok, or 401
 //   forgot_pas           user -> ok (request recorded) or usernotexists

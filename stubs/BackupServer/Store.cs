@@ -246,7 +246,7 @@ namespace BackupServer
             device.DeviceType = (int?)info["DeviceType"] ?? device.DeviceType;
 
             var settings = Settings(account, device);
-            settings["Device"] = new JObject { ["DeviceID"] = device.Id, ["Pass"] = device.Pass, ["Name"] = device.Name, ["DeviceType"] = device.DeviceType };
+            settings["Device"] = DeviceJson(device, true);
             return Json(settings);
         }
 
