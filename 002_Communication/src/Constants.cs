@@ -44,7 +44,8 @@ namespace Communication {
         ClientFull,
         Client,
         Backup,
-        Exclusions
+        Exclusions,
+        PlacesSelection = Exclusions
     }
 
     /// <summary>
@@ -57,6 +58,12 @@ namespace Communication {
         Error,
         WrongPas,
         PasswordEmpty,
-        LicenseFull
+        LicenseFull,
+        LicenseExpired,
+        InstallationIdentifyUsed,
+        Empty,
+        InstallationIdentifyFailed = OK,
+        ServerFail = ServerOff,
+        NoRoomForEndpointInstallationInLicense = LicenseFull
     }
 }
