@@ -526,11 +526,8 @@ namespace Communication
             }
             LastErrorText = results;
             LogWriter.LogEntry(string.Format("CommunicationServer: server answered {0} ({1}): {2}", (int)status, LastErrorType, results), LogDetailLevel.Low);
-            if (LastErrorType == FailedBackupErrorType.NoInternetConnection)
-            {
-                LastErrorType = FailedBackupErrorType.ConnectionLost;
+            if (LastErrorType == FailedBackupErrorType.ConnectionLost)
                 Configuration.ConnectionStatus.SetNoConnection(!HttpCommunication.InternetPing());
-            }
             else if (LastErrorType == FailedBackupErrorType.AuthenticationFailed)
             {
                 UserConfig.Status = UserConfiguration.UserStatus.WrongPass;
