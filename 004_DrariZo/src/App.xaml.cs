@@ -26,7 +26,6 @@ using Application = System.Windows.Application;
 using Action = System.Action;
 using Common.Util.ActiveDirectory;
 using Common.FileOperations;
-using Common.Windows;
 
 namespace DrariZo
 {

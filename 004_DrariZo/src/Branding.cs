@@ -9,9 +9,8 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Common;
-using Common.CompanyConfigFile;
 using Common.Logger;
-using Common.Systems.Configuration;
+using static Common.Systems.Configuration;
 using System.Windows.Controls;
 
 namespace DrariZo

@@ -7,7 +7,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using Common;
 using Common.Logger;
-using Common.Systems.Configuration;
+using static Common.Systems.Configuration;
 using DrariZo.SetupWizard;
 using DrariZo.SetupWizard.Controls;
 using Common.Util.ActiveDirectory;

@@ -19,8 +19,6 @@ using DrariZo.SetupWizard;
 using DrariZo.SetupWizard.Controls;
 using DrariZo.UserControls;
 using DrariZo.UserControls.CommonControls;
-using DrariZo.UserControls.FilesReplacementSelectionControl;
-using Common.Systems.Database;
 using Common.FileOperations;
 using System.Threading.Tasks;
 using DrariZo.UserControls.BackupControls;

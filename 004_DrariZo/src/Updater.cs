@@ -16,7 +16,7 @@ using Communication;
 
 namespace DrariZo
 {
-    using Common.Systems.Configuration;
+    using static Common.Systems.Configuration;
 
     public static class Updater
     {
@@ -325,7 +325,7 @@ namespace DrariZo
                         string propVal = properties[propKey];
                         if (generalNode[propKey] != null)
                         {
-                            System.GetElementParameter(generalNode, ref propVal, propKey, true);
+                            Configuration.GetElementParameter(generalNode, ref propVal, propKey, true);
                             properties[propKey] = propVal;
                         }
                         else

@@ -84,7 +84,7 @@ namespace DrariZo.UserControls
             if (isIdle)
             {
                 if (CurrentUserConfiguration.PersonalSettings.BackupTimingType ==
-                    Util.BackupTimingType.Permanent || !SystemStatusHelper.ServerState || !SystemStatusHelper.ServiceState ||
+                    Common.Util.BackupTimingType.Permanent || !SystemStatusHelper.ServerState || !SystemStatusHelper.ServiceState ||
                     !SystemStatusHelper.LicenseSpaceState)
                 {
                     tbStartStop.Visibility = Visibility.Collapsed;
@@ -132,8 +132,8 @@ namespace DrariZo.UserControls
                     // The licence flag is compared in the same combined form it is stored in. If
                     // one side changes, the other must change too, or this check never matches.
                     if (CurrentUserConfiguration.PersonalSettings.BackupLastBackupTime == _lastBackupDate &&
-                        ConnectionStatus.ServiceState == _serviceServerState &&
-                        ConnectionStatus.ClientState == _clientServerState && SystemStatusHelper.ServiceState == _serviceState
+                        Common.Systems.Configuration.ConnectionStatus.ServiceState == _serviceServerState &&
+                        Common.Systems.Configuration.ConnectionStatus.ClientState == _clientServerState && SystemStatusHelper.ServiceState == _serviceState
                         && _licenseState == (SystemStatusHelper.LicenseSpaceState && SystemStatusHelper.LicenseTimeState && !SystemStatusHelper.LicenseInactive))
                     {
                         return;
@@ -144,8 +144,8 @@ namespace DrariZo.UserControls
                     UpdateProgress(CurrentUserConfiguration.ProgressSituation);
 
 
-                    _serviceServerState = ConnectionStatus.ServiceState;
-                    _clientServerState = ConnectionStatus.ClientState;
+                    _serviceServerState = Common.Systems.Configuration.ConnectionStatus.ServiceState;
+                    _clientServerState = Common.Systems.Configuration.ConnectionStatus.ClientState;
                     _serviceState = SystemStatusHelper.ServiceState;
                     _lastBackupDate = CurrentUserConfiguration.PersonalSettings.BackupLastBackupTime;
                     _licenseState = SystemStatusHelper.LicenseSpaceState && SystemStatusHelper.LicenseTimeState && !SystemStatusHelper.LicenseInactive;
@@ -483,7 +483,7 @@ namespace DrariZo.UserControls
 
 
                 tbProgress.Text =
-                    $" {Util.Functions.FormatSize2(situation.ProgressValue)}/{Util.Functions.FormatSize2(situation.ProgressTotal)}";
+                    $" {Common.Util.Functions.FormatSize2(situation.ProgressValue)}/{Common.Util.Functions.FormatSize2(situation.ProgressTotal)}";
 
                 // Shows the absolute value of OverallTotal. At 60000 or more it shows "> 60000".
                 tbStatusText.Text = Math.Abs(situation.OverallTotal) < 60000 ? Math.Abs(situation.OverallTotal).ToString() : "> 60000";

@@ -160,7 +160,7 @@ namespace DrariZo.UserControls
 					x.IsSelect = true;
 					return x;
 				})).ToList<FilesStat>();
-				this.dgFiles.ItemsSource = (object)this._files;
+				this.dgFiles.ItemsSource = this._files;
 			}
 			catch (Exception ex)
 			{
@@ -177,7 +177,7 @@ namespace DrariZo.UserControls
 					x.IsSelect = false;
 					return x;
 				})).ToList<FilesStat>();
-				this.dgFiles.ItemsSource = (object)this._files;
+				this.dgFiles.ItemsSource = this._files;
 			}
 			catch (Exception ex)
 			{

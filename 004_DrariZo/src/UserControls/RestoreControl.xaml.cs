@@ -8,13 +8,12 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Common;
-using DrariZo.Classes;
 using DrariZo.UserControls.CommonControls;
 using Backup;
 using Common.Backup;
 using Common.Localization;
 using Common.Logger;
-using Common.ProgressSituation;
+using static Common.ProgressSituation;
 using Common.Systems;
 using Microsoft.Win32;
 using Common.Util;
@@ -426,16 +425,16 @@ namespace DrariZo.UserControls
 				// warning aborts the restore.
 				if (string.IsNullOrEmpty(SelectedRestorePath))
 				{
-					if (_fileSizesByDrive.Any((KeyValuePair<string, long> dr) => dr.Value > new DriveInfo(dr.Key).TotalFreeSpace) && new DialogWindow().ShowDialog(DictionaryHelper.TryGetDictionaryLine("RestoreNotFreeSpace"), CommonEvents.DialogType.Warning, isCancel: false, DictionaryHelper.TryGetDictionaryLine("GeneralOk"), DictionaryHelper.TryGetDictionaryLine("GeneralCancel")) == false)
+					if (_fileSizesByDrive.Any((KeyValuePair<string, long> dr) => dr.Value > new DriveInfo(dr.Key).TotalFreeSpace) && new DialogWindow().ShowDialog(DictionaryHelper.TryGetDictionaryLine("RestoreNotFreeSpace"), CommonEvents.DialogType.Warning, showDontAskMe: false, DictionaryHelper.TryGetDictionaryLine("GeneralOk"), DictionaryHelper.TryGetDictionaryLine("GeneralCancel")) == false)
 					{
 						return;
 					}
 				}
-				else if (SelectedFilesSize > _freeSpace && new DialogWindow().ShowDialog(DictionaryHelper.TryGetDictionaryLine("RestoreNotFreeSpace"), CommonEvents.DialogType.Warning, isCancel: false, DictionaryHelper.TryGetDictionaryLine("GeneralOk"), DictionaryHelper.TryGetDictionaryLine("GeneralCancel")) == false)
+				else if (SelectedFilesSize > _freeSpace && new DialogWindow().ShowDialog(DictionaryHelper.TryGetDictionaryLine("RestoreNotFreeSpace"), CommonEvents.DialogType.Warning, showDontAskMe: false, DictionaryHelper.TryGetDictionaryLine("GeneralOk"), DictionaryHelper.TryGetDictionaryLine("GeneralCancel")) == false)
 				{
 					return;
 				}
-				if (rbRestoreSelected.IsChecked == true && rbRestoreToOriginal.IsChecked == true && !ExternalDriveIsNotExists(selectedFilesToRestore, selectedFoldersToRestore) && new DialogWindow().ShowDialog(DictionaryHelper.TryGetDictionaryLine("ExternalDriveIsNotInserted"), CommonEvents.DialogType.Warning, isCancel: false, DictionaryHelper.TryGetDictionaryLine("GeneralOk"), DictionaryHelper.TryGetDictionaryLine("GeneralCancel")) == false)
+				if (rbRestoreSelected.IsChecked == true && rbRestoreToOriginal.IsChecked == true && !ExternalDriveIsNotExists(selectedFilesToRestore, selectedFoldersToRestore) && new DialogWindow().ShowDialog(DictionaryHelper.TryGetDictionaryLine("ExternalDriveIsNotInserted"), CommonEvents.DialogType.Warning, showDontAskMe: false, DictionaryHelper.TryGetDictionaryLine("GeneralOk"), DictionaryHelper.TryGetDictionaryLine("GeneralCancel")) == false)
 				{
 					return;
 				}
@@ -457,7 +456,7 @@ namespace DrariZo.UserControls
 				{
 					filesWithTooLongPath = FilesWithTooLongPath(SelectedRestorePath.Length, endLength);
 				}
-				if (filesWithTooLongPath > 0 && new DialogWindow().ShowDialog(string.Format(DictionaryHelper.TryGetDictionaryLine("RestoreFileTooLongName"), filesWithTooLongPath), CommonEvents.DialogType.Warning, isCancel: false, DictionaryHelper.TryGetDictionaryLine("GeneralOk"), DictionaryHelper.TryGetDictionaryLine("GeneralCancel")) == false)
+				if (filesWithTooLongPath > 0 && new DialogWindow().ShowDialog(string.Format(DictionaryHelper.TryGetDictionaryLine("RestoreFileTooLongName"), filesWithTooLongPath), CommonEvents.DialogType.Warning, showDontAskMe: false, DictionaryHelper.TryGetDictionaryLine("GeneralOk"), DictionaryHelper.TryGetDictionaryLine("GeneralCancel")) == false)
 				{
 					return;
 				}

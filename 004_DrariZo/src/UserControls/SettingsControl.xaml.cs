@@ -15,7 +15,6 @@ using Common.Static;
 using Common.Systems;
 using Common.Util;
 using Communication;
-using DrariZo.UserControls.Backup;
 using Timer = System.Timers.Timer;
 using Task = System.Threading.Tasks.Task;
 

@@ -8,12 +8,11 @@ using System.Windows.Documents;
 using Common;
 using Common.FileOperations;
 using Common.Logger;
-using Common.CommonEvents;
+using static Common.CommonEvents;
 using Communication;
-using DrariZo.Events;
 using DrariZo.UserControls.CommonControls;
 using Common.Localization;
-using Common.Systems.Configuration;
+using static Common.Systems.Configuration;
 using LoadingControl.Control;
 namespace DrariZo.UserControls
 {

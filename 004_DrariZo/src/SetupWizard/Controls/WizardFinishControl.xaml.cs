@@ -1,4 +1,3 @@
-using RendaNex.SetupWizard;
 using Backup;
 using Communication;
 using System;

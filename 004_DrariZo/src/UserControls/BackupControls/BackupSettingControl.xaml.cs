@@ -1,4 +1,3 @@
-using DrariZo.Controls.BackupControls;
 using Backup;
 using Common.FileOperations;
 using Common.Localization;

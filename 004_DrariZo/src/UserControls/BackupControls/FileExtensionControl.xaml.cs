@@ -2,7 +2,7 @@ using Backup;
 using Common.FileOperations;
 using static Common.Systems.Configuration;
 using Common.FileOperations;
-using Common.CommonEvents;
+using static Common.CommonEvents;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -17,7 +17,6 @@ using System.Windows.Interop; // HwndSource, HwndSourceHook
 using System.Windows.Media;
 using Common.Logger;
 using DrariZo.UserControls.CommonControls;
-using DrariZo.Util;
 using System.Security;
 using Common.Util;
 using Common.Localization;
@@ -254,7 +253,7 @@ namespace DrariZo.UserControls.BackupControls
                         tbNetworkUserName.Text = extensionHelper.NetworkUserName;
                         // The stored password is decrypted and shown as plain text in an ordinary
                         // TextBox.
-                        tbNetworkPassword.Text = (extensionHelper.NetworkPassword).DecryptSecureString().ToInsecureString();
+                        tbNetworkPassword.Text = Security.ToInsecureString(Security.DecryptSecureString(extensionHelper.NetworkPassword));
                         break;
                     case "deletedFilesPath":
                         dpFilesList.Visibility = Visibility.Visible;
@@ -806,8 +805,8 @@ namespace DrariZo.UserControls.BackupControls
             if (_networkdrives)
             {
                 extensionHelper.NetworkUserName = tbNetworkUserName.Text;
-                SecureString password = tbNetworkPassword.Text.ToSecureString();
-                extensionHelper.NetworkPassword = password.EncryptSecureString();
+                SecureString password = Security.ToSecureString(tbNetworkPassword.Text);
+                extensionHelper.NetworkPassword = Security.EncryptSecureString(password);
             }
 
 

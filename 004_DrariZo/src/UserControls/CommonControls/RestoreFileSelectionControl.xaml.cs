@@ -14,7 +14,7 @@ using Common.Backup;
 using Common.FileOperations;
 using Common.Logger;
 using Common.Localization;
-using Common.Systems.Configuration;
+using static Common.Systems.Configuration;
 using Common.Util;
 
 using Communication;
