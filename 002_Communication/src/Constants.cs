@@ -32,7 +32,8 @@ namespace Communication {
         CheckVersion,
         GetSupportInfo,
         SendStatus,
-        SendSerialNumbers
+        SendSerialNumbers,
+        SendLogs
 
     }
 
@@ -43,7 +44,8 @@ namespace Communication {
         ClientFull,
         Client,
         Backup,
-        Exclusions
+        Exclusions,
+        PlacesSelection = Exclusions
     }
 
     /// <summary>
@@ -56,6 +58,12 @@ namespace Communication {
         Error,
         WrongPas,
         PasswordEmpty,
-        LicenseFull
+        LicenseFull,
+        LicenseExpired,
+        InstallationIdentifyUsed,
+        Empty,
+        InstallationIdentifyFailed = OK,
+        ServerFail = ServerOff,
+        NoRoomForEndpointInstallationInLicense = LicenseFull
     }
 }
