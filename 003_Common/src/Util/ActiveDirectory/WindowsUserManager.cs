@@ -148,7 +148,9 @@ namespace Common.Util.ActiveDirectory // This all works within Active Directory!
                 LogWriter.LogEntry("Windows = " + Environment.GetFolderPath(Environment.SpecialFolder.Windows), LogDetailLevel.Trivial);
 
                 var currentVersion = WindowsVersion.CurrentVersion;
-                return Environment.GetFolderPath(Environment.SpecialFolder.UserProfile).StartsWith(Environment.GetFolderPath(Environment.SpecialFolder.Windows));
+                // Off Windows there is no Windows folder (an empty path), so no profile lies in it.
+                return Environment.GetFolderPath(Environment.SpecialFolder.Windows) != "" &&
+                       Environment.GetFolderPath(Environment.SpecialFolder.UserProfile).StartsWith(Environment.GetFolderPath(Environment.SpecialFolder.Windows));
             }
         }
         #endregion
