@@ -61,6 +61,9 @@ namespace Communication.WCF
             catch (Exception ex)
             {
                 LogWriter.LogEntry("Exception in WCFClient.CheckSituation() " + ex, LogDetailLevel.Normal);
+                // Under Mono a channel whose service has gone times out but stays Opened, so it is
+                // aborted for the supervisor to open a new one.
+                if (ServiceContract.OnMono && ex is TimeoutException) Abort();
             }
 
             return true;
