@@ -37,6 +37,8 @@ namespace Tests
             Configuration.System.ContactServer = "127.0.0.1:" + port;
             Configuration.System.GeneralTransferProtocol = (int)TransferProtocol.Http;
             Configuration.System.InternetPingAddresses = "127.0.0.1";
+            // Saved, as the workers load the system settings file again when they start.
+            Configuration.System.Save();
             SQLiteHelper.ClearCashe();
             Assert.True(CommunicationManager.Server.Ping());
         }

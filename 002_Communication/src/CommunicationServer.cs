@@ -405,7 +405,10 @@ namespace Communication
                 return null;
             try
             {
-                return FileBlock.FromJSONToArray(reply);
+                // The caller's own blocks are handed back, as it compares them whole (with the
+                // MD5 the server never sees).
+                var missing = FileBlock.FromJSONToArray(reply);
+                return blocks.Where(b => missing.Any(m => m.Checksum == b.Checksum && m.Length == b.Length)).ToList();
             }
             catch (Exception ex)
             {

@@ -335,7 +335,7 @@ namespace BackupServer
             return owner == account ? device : null;
         }
 
-        private static string Key(string path) => (path ?? "").TrimEnd('\\').ToLowerInvariant();
+        private static string Key(string path) => (path ?? "").Replace('/', '\\').TrimEnd('\\').ToLowerInvariant();
 
         private static bool Covers(List<string> paths, StoredFile file)
         {
@@ -377,7 +377,7 @@ namespace BackupServer
                 else
                 {
                     var under = device.Files.Where(f => f.Key.StartsWith(path + "\\")).Select(f => f.Value)
-                        .Select(f => new { File = f, Rest = f.Path.Substring(path.Length).TrimStart('\\') }).ToList();
+                        .Select(f => new { File = f, Rest = f.Path.Substring(path.Length).Replace('/', '\\').TrimStart('\\') }).ToList();
                     foreach (var folder in under.Where(u => u.Rest.Contains('\\'))
                                  .GroupBy(u => u.Rest.Substring(0, u.Rest.IndexOf('\\')), StringComparer.OrdinalIgnoreCase)
                                  .OrderBy(g => g.Key, StringComparer.OrdinalIgnoreCase))

@@ -97,7 +97,8 @@ namespace Common.Backup
                 _includeFilePathsList.AddRange(extensionsHelper.NotBackupFilePaths);
 
                 // letter of system driver - "C"
-                _systemLetter = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.System)).Replace("\\", "").Replace(":", "");
+                // (off Windows the System folder is an empty path: with the separator it is the root)
+                _systemLetter = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.System) + Path.DirectorySeparatorChar).Replace("\\", "").Replace(":", "");
 
                 _networkDrives.Clear();
                 _networkDrives.AddRange(extensionsHelper.NetworkDrivesList);
@@ -305,8 +306,9 @@ namespace Common.Backup
                 // Swaps the drive letter for fileRoot (a USB serial when the drive is in ListUsb)
                 // and lowercases, so "E:\Docs" on a listed stick becomes "<serial>:\docs". The
                 // length argument counts from index 0, so this relies on the colon sitting at
-                // index 1 of a drive-letter path.
-                path = (fileRoot + path.Substring(path.IndexOf(":"), path.Length - 1)).ToLower();
+                // index 1 of a drive-letter path. A path with no drive (off Windows) keeps its root and
+                // gets the backslashes of the rule lists.
+                path = (path.Contains(":") ? fileRoot + path.Substring(path.IndexOf(":"), path.Length - 1) : path.Replace('/', '\\')).ToLower();
 
                 if (!path.EndsWith("\\"))
                 {

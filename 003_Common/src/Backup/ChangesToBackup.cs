@@ -35,9 +35,9 @@ namespace Common.Backup
         
         public void AddFileToBackup(ChangedFile file)
         {
-            // The folder key is the path up to the last backslash, lower-cased. A path with no
-            // backslash makes LastIndexOf return -1, and Substring then throws.
-            var path = file.Path.Substring(0, file.Path.LastIndexOf('\\')).ToLower();
+            // The folder key is the path up to the last separator, lower-cased. A path with no
+            // separator makes LastIndexOf return -1, and Substring then throws.
+            var path = file.Path.Substring(0, file.Path.LastIndexOf(System.IO.Path.DirectorySeparatorChar)).ToLower();
             lock (thisLock)
             {
                 if (!_filesToBackupDict.ContainsKey(path))
@@ -222,7 +222,7 @@ namespace Common.Backup
         {
             lock (thisLock)
             {
-                var path = file.Path.Substring(0, file.Path.LastIndexOf('\\')).ToLower();
+                var path = file.Path.Substring(0, file.Path.LastIndexOf(System.IO.Path.DirectorySeparatorChar)).ToLower();
                 if (!_filesToBackupDict.ContainsKey(path))
                 {
                     return;
@@ -254,7 +254,7 @@ namespace Common.Backup
         {
             lock (thisLock)
             {
-                var path = filePath.Substring(0, filePath.LastIndexOf('\\')).ToLower();
+                var path = filePath.Substring(0, filePath.LastIndexOf(System.IO.Path.DirectorySeparatorChar)).ToLower();
                 if (!_filesToBackupDict.ContainsKey(path))
                 {
                     return false;

@@ -661,6 +661,9 @@ namespace Common.FileOperations
         /// <returns></returns>
         public static List<string> GetNotBackupByDefaultDirectories()
         {
+            // Off Windows there is no common Documents folder, so no public profile folder either.
+            if (string.IsNullOrEmpty(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments)))
+                return GetSysNotBackupDirectories();
             DirectoryInfo commonDocuments = new DirectoryInfo(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments));
             // The parent of the common Documents folder is taken as the public profile folder and
             // always ends with a backslash.
@@ -678,7 +681,8 @@ namespace Common.FileOperations
         /// <returns></returns>
         public static List<string> GetSysNotBackupDirectories()
         {
-            string systemDrive =
+            // Off Windows there is no Program Files folder: the system drive is the root.
+            string systemDrive = string.IsNullOrEmpty(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles)) ? "/" :
                              Directory.GetDirectoryRoot(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles));
 
             List<string> notBackupDirectories = new List<string>()

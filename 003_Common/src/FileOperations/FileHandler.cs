@@ -469,7 +469,8 @@ namespace Common.FileOperations
 
         public static string UsersFolder
         {
-            get { return new DirectoryInfo(Environment.GetFolderPath(Environment.SpecialFolder.System)).Root.FullName + @"Users"; }
+            // Off Windows the System folder is an empty path: with the separator it is the root.
+            get { return new DirectoryInfo(Environment.GetFolderPath(Environment.SpecialFolder.System) + Path.DirectorySeparatorChar).Root.FullName + @"Users"; }
 
         }
 
@@ -756,9 +757,9 @@ namespace Common.FileOperations
         {
             Functions.DeleteFileIfExists(destFileName);
             File.Move(sourceFileName, destFileName);
-            FileSecurity security = File.GetAccessControl(destFileName);
             try
             {
+                FileSecurity security = File.GetAccessControl(destFileName);
                 var sid = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
                 security.AddAccessRule(new FileSystemAccessRule(sid,
                                                                 FileSystemRights.FullControl,
@@ -781,9 +782,9 @@ namespace Common.FileOperations
         public void Copy(string sourceFileName, string destFileName)
         {
             File.Copy(sourceFileName, destFileName);
-            FileSecurity security = File.GetAccessControl(destFileName);
             try
             {
+                FileSecurity security = File.GetAccessControl(destFileName);
                 var sid = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
                 security.AddAccessRule(new FileSystemAccessRule(sid,
                                                                 FileSystemRights.FullControl,
@@ -803,9 +804,9 @@ namespace Common.FileOperations
         public void Create(string filepath)
         {
             File.Create(filepath).Dispose();
-            FileSecurity security = File.GetAccessControl(filepath);
             try
             {
+                FileSecurity security = File.GetAccessControl(filepath);
                 var sid = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
                 security.AddAccessRule(new FileSystemAccessRule(sid,
                                                                 FileSystemRights.FullControl,
