@@ -4,51 +4,41 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Backup;
+using Common.Backup;
 using Common.FileOperations;
 using Common.Systems;
+using Common.Util;
 using Communication;
 using Xunit;
 
 namespace Tests
 {
+    /// <summary>
+    /// The backup and restore jobs, run as the managers run them once the licence check has
+    /// passed (the stand-in server grants no licence, so the managers themselves refuse).
+    /// </summary>
     public class BackupFlowTests : IDisposable
     {
         private readonly StandInServer _server = new StandInServer();
         private readonly string _source = Path.Combine(Path.GetTempPath(), "backup-source-" + Guid.NewGuid().ToString("N"));
+        private readonly byte[] _big = new byte[3000000];
 
         public BackupFlowTests()
         {
             try
             {
-                Prepare();
+                StandInServer.SignIn("backup-" + Guid.NewGuid().ToString("N"));
+                Directory.CreateDirectory(Path.Combine(_source, "sub"));
+                new Random(7).NextBytes(_big);
+                File.WriteAllBytes(Path.Combine(_source, "big.bin"), _big);
+                File.WriteAllText(Path.Combine(_source, "small.txt"), "small file");
+                File.WriteAllBytes(Path.Combine(_source, "empty.dat"), new byte[0]);
+                File.WriteAllText(Path.Combine(_source, "sub", "inner.txt"), "inner file in a subfolder");
             }
             catch
             {
                 Dispose();
                 throw;
-            }
-        }
-
-        private void Prepare()
-        {
-            StandInServer.SignIn("backup-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Path.Combine(_source, "sub"));
-            var big = new byte[3000000];
-            new Random(7).NextBytes(big);
-            File.WriteAllBytes(Path.Combine(_source, "big.bin"), big);
-            File.WriteAllText(Path.Combine(_source, "small.txt"), "small file");
-            File.WriteAllBytes(Path.Combine(_source, "empty.dat"), new byte[0]);
-            File.WriteAllText(Path.Combine(_source, "sub", "inner.txt"), "inner file in a subfolder");
-            // The folder is selected as the client's settings screen selects it.
-            Configuration.IsService = false;
-            try
-            {
-                var extensions = Configuration.CurrentUserConfiguration.Extensions;
-                CommunicationManager.ApplyNewBackupFolderSettings(extensions.BackupFolders.Concat(new[] { _source }).ToList(), extensions.NotBackupFolders.ToList(), new List<string>(), new List<string>());
-            }
-            finally
-            {
-                Configuration.IsService = true;
             }
         }
 
@@ -64,9 +54,26 @@ namespace Tests
         private static UserConfiguration ServiceUser => Configuration.GetUserConfiguration(Configuration.CurrentUserConfiguration.FileHandler.GarsalixUserLocalPath);
 
         /// <summary>
+        /// The folders are selected as the client's settings screen selects them.
+        /// </summary>
+        private static void Select(params string[] folders)
+        {
+            Configuration.IsService = false;
+            try
+            {
+                var extensions = Configuration.CurrentUserConfiguration.Extensions;
+                CommunicationManager.ApplyNewBackupFolderSettings(extensions.BackupFolders.Concat(folders).ToList(), extensions.NotBackupFolders.ToList(), new List<string>(), new List<string>());
+            }
+            finally
+            {
+                Configuration.IsService = true;
+            }
+        }
+
+        /// <summary>
         /// What BackupManager.StartBackup does once the licence check has passed.
         /// </summary>
-        private void RunBackup()
+        private static void RunBackup()
         {
             var finished = new ManualResetEvent(false);
             var worker = new BackupWorker(ServiceUser) { UseShadowCopy = false, MaxBackupThreadCount = 2 };
@@ -75,12 +82,149 @@ namespace Tests
             Assert.True(finished.WaitOne(TimeSpan.FromMinutes(3)), "the backup did not finish");
         }
 
+        /// <summary>
+        /// What RestoreManager.ManagerProcess does once the licence check has passed; the files
+        /// come back under the target folder by their whole original path.
+        /// </summary>
+        private string Restore(DateTime date, List<FilesStat> failedFiles = null)
+        {
+            var target = Path.Combine(Path.GetTempPath(), "restore-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(target);
+            var worker = new RestoreWorker(CommunicationManager.Server, Configuration.CurrentUserConfiguration) { FailedFiles = failedFiles ?? new List<FilesStat>() };
+            worker.Restore(new RestoreSelections
+            {
+                SelectedFolders = new List<BackupFolder> { new BackupFolder { Path = _source, Name = Path.GetFileName(_source), DeviceId = ServiceUser.PersonalAccountSettings.DeviceId } },
+                SelectedFiles = new List<BackupFile>(),
+                RestorePath = target,
+                Date = date
+            });
+            return target + _source;
+        }
+
+        private List<BackupFile> ServerFiles()
+        {
+            var folder = CommunicationManager.Server.GetFilesToRestore(new BackupFolder { Path = _source, DeviceId = ServiceUser.PersonalAccountSettings.DeviceId });
+            var files = new List<BackupFile>();
+            var folders = new Stack<BackupFolder>(new[] { folder });
+            while (folders.Count > 0)
+            {
+                var current = folders.Pop();
+                files.AddRange(current.Files);
+                foreach (var child in current.Children)
+                {
+                    folders.Push(child);
+                }
+            }
+            return files;
+        }
+
+        private static DateTime Seconds(DateTime time) => time.AddTicks(-(time.Ticks % TimeSpan.TicksPerSecond));
+
         [Fact]
         public void ABackupSendsTheSelectedFilesAsBlocksAndVersions()
         {
+            Select(_source);
             RunBackup();
-            var listing = CommunicationManager.Server.GetFilesToRestore(new Common.Backup.BackupFolder { Path = _source, DeviceId = ServiceUser.PersonalAccountSettings.DeviceId });
-            Assert.NotNull(listing);
+
+            var files = ServerFiles();
+            Assert.Equal(new[] { "big.bin", "empty.dat", "inner.txt", "small.txt" }, files.Select(f => f.Name).OrderBy(n => n));
+            Assert.All(files, f => Assert.Single(f.Versions));
+            // The big file goes as 256,000-byte blocks; files of 256 bytes or less live inside
+            // their version records.
+            Assert.Equal(12, _server.Blocks.Length);
+            var blocks = new List<FileBlock>();
+            for (int offset = 0; offset < _big.Length; offset += 256000)
+            {
+                blocks.Add(new FileBlock(_big, offset, Math.Min(256000, _big.Length - offset), offset));
+            }
+            Assert.Empty(SQLiteHelper.CheckBlocks(blocks));
+            Assert.True(File.Exists(Configuration.CurrentUserConfiguration.FileHandler.BackupDetectCsvBackupFileName));
+        }
+
+        [Fact]
+        public void ARestoreBringsBackTheSameBytesAndTimes()
+        {
+            Select(_source);
+            RunBackup();
+
+            var restored = Restore(DateTime.Now);
+            foreach (var file in new[] { "big.bin", "small.txt", "empty.dat", Path.Combine("sub", "inner.txt") })
+            {
+                Assert.Equal(File.ReadAllBytes(Path.Combine(_source, file)), File.ReadAllBytes(Path.Combine(restored, file)));
+                Assert.Equal(Seconds(File.GetLastWriteTime(Path.Combine(_source, file))), File.GetLastWriteTime(Path.Combine(restored, file)));
+            }
+        }
+
+        [Fact]
+        public void ASecondBackupSendsOnlyNewBlocksAndARestoreChoosesTheVersionForADate()
+        {
+            Select(_source);
+            RunBackup();
+            var beforeChange = DateTime.Now;
+            Thread.Sleep(2000);
+            var changed = (byte[])_big.Clone();
+            Array.Clear(changed, 0, 1000);
+            File.WriteAllBytes(Path.Combine(_source, "big.bin"), changed);
+            // As the client's folder watcher reports a change.
+            new DetectedFiles(ServiceUser).AddFolder(_source);
+            RunBackup();
+            Assert.Equal(13, _server.Blocks.Length);
+            Assert.Equal(2, ServerFiles().Single(f => f.Name == "big.bin").Versions.Count);
+
+            File.Delete(Path.Combine(_source, "small.txt"));
+            new DetectedFiles(ServiceUser).AddFolder(_source);
+            RunBackup();
+            var files = ServerFiles();
+            Assert.True(files.Single(f => f.Name == "small.txt").ToDelete);
+            Assert.False(files.Single(f => f.Name == "empty.dat").ToDelete);
+
+            var older = Restore(beforeChange);
+            Assert.Equal(_big, File.ReadAllBytes(Path.Combine(older, "big.bin")));
+            Assert.Equal("small file", File.ReadAllText(Path.Combine(older, "small.txt")));
+            var newest = Restore(DateTime.Now);
+            Assert.Equal(changed, File.ReadAllBytes(Path.Combine(newest, "big.bin")));
+        }
+
+        [Fact]
+        public void MistakesAreSkippedAndAFileThatFailsIsRecorded()
+        {
+            var missingFolder = Path.Combine(Path.GetTempPath(), "missing-" + Guid.NewGuid().ToString("N"));
+            var vanished = Path.Combine(_source, "vanished.txt");
+            File.WriteAllText(vanished, "gone before the upload");
+            Select(_source, missingFolder);
+            new DetectedFiles(ServiceUser).AddFile(vanished);
+            File.Delete(vanished);
+            var locked = Path.Combine(_source, "sub", "inner.txt");
+            using (File.Open(locked, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            {
+                RunBackup();
+            }
+
+            var files = ServerFiles();
+            Assert.Equal(new[] { "big.bin", "empty.dat", "small.txt" }, files.Select(f => f.Name).OrderBy(n => n));
+            using (var log = new StreamReader(new FileStream(ServiceUser.FileHandler.GetLogFileName(true), FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            {
+                Assert.Contains("ScanDirectory failed: Could not find a part of the path '" + missingFolder + "'", log.ReadToEnd());
+            }
+            var error = SQLiteHelper.GetErrorList(false, ServiceUser.PersonalSettings, ServiceUser.PersonalAccountSettings).Single(e => e.Path == locked);
+            Assert.Equal("Cannot access file", error.Error);
+        }
+
+        [Fact]
+        public void ACorruptBlockIsRefusedOnRestore()
+        {
+            Select(_source);
+            RunBackup();
+            var block = _server.Blocks.First();
+            var bytes = File.ReadAllBytes(block);
+            bytes[bytes.Length / 2] ^= 0xFF;
+            File.WriteAllBytes(block, bytes);
+
+            var failed = new List<FilesStat>();
+            var restored = Restore(DateTime.Now, failed);
+            Assert.False(File.Exists(Path.Combine(restored, "big.bin")));
+            Assert.Contains(failed, f => f.FullName.EndsWith("big.bin"));
+            Assert.Equal("small file", File.ReadAllText(Path.Combine(restored, "small.txt")));
         }
     }
 }

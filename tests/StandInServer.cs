@@ -52,6 +52,11 @@ namespace Tests
             Assert.True(CommunicationManager.RegisterDevice(new DeviceInfo { Name = "PC" }));
         }
 
+        /// <summary>
+        /// The blocks the server holds, as files of its store.
+        /// </summary>
+        public string[] Blocks => Directory.GetFiles(Path.Combine(_store, "blocks"), "*", SearchOption.AllDirectories);
+
         public void Stop()
         {
             if (!_process.HasExited)

@@ -160,8 +160,8 @@ namespace Communication.CommunicationResponse {
         internal static BackupFolder ParseFilesFromServerResponse(string response, BackupFolder folder) {
             try {
                 // The trailing separator keeps "C:\dir" from matching files in a sibling such as
-                // "C:\dir2".
-                string path = folder.Path.EndsWith("\\") ? folder.Path : folder.Path + "\\";
+                // "C:\dir2". It gets the backslashes the file paths are given below.
+                string path = (folder.Path.EndsWith("\\") ? folder.Path : folder.Path + "\\").Replace('/', '\\');
                 foreach (var elem in JArray.Parse(response)) {
                     var fileData = elem["file"];
 

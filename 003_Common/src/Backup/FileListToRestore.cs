@@ -29,7 +29,7 @@ namespace Common.Backup
                 // entries.
                 if (fullFolder)
                 {
-                    var path = files[0].RemotePath.Substring(0, files[0].RemotePath.LastIndexOf(System.IO.Path.DirectorySeparatorChar)).ToLower();
+                    var path = files[0].RemotePath.Substring(0, files[0].RemotePath.LastIndexOf('\\')).ToLower();
                     if (!path.Equals(prevFolder))
                     {
                         if (!_filesToRestoreDict.ContainsKey(path))
@@ -49,7 +49,7 @@ namespace Common.Backup
                 {
                     foreach (var file in files)
                     {
-                        var path = file.RemotePath.Substring(0, file.RemotePath.LastIndexOf(System.IO.Path.DirectorySeparatorChar)).ToLower();
+                        var path = file.RemotePath.Substring(0, file.RemotePath.LastIndexOf('\\')).ToLower();
                         if (!path.Equals(prevFolder))
                         {
                             prevFolder = path;
@@ -80,7 +80,7 @@ namespace Common.Backup
 
         public void AddFileToRestore(BackupFile file)
         {
-            var path = file.RemotePath.Substring(0, file.RemotePath.LastIndexOf(System.IO.Path.DirectorySeparatorChar)).ToLower();
+            var path = file.RemotePath.Substring(0, file.RemotePath.LastIndexOf('\\')).ToLower();
             lock (thisLock)
             {
                 if (!_filesToRestoreDict.ContainsKey(path))
@@ -146,7 +146,7 @@ namespace Common.Backup
         {
             lock (thisLock)
             {
-                var path = file.RemotePath.Substring(0, file.RemotePath.LastIndexOf(System.IO.Path.DirectorySeparatorChar)).ToLower();
+                var path = file.RemotePath.Substring(0, file.RemotePath.LastIndexOf('\\')).ToLower();
                 if (!_filesToRestoreDict.ContainsKey(path))
                 {
                     return;
