@@ -512,6 +512,7 @@ namespace Common.Systems
                 SaveParameter("Connecting", "ContactServer", ContactServer);
                 SaveParameter("Connecting", "GeneralTransferProtocol", GeneralTransferProtocol.ToString());
                 SaveParameter("Connecting", "MaxBlockPacketSize", MaxBlockPacketSize.ToString());
+                SaveParameter("Connecting", "InternetPingAddresses", InternetPingAddresses);
                 
             }
             SaveParameter("Connecting", "BackupThreadCount", BackupThreadCount.ToString());
