@@ -31,7 +31,8 @@ namespace Common
                 { ServerResponseFileTypes.email.ToString(), DictionaryHelper.TryGetDictionaryLine("BackupUsageEmail") },
                 { ServerResponseFileTypes.pictures.ToString(), DictionaryHelper.TryGetDictionaryLine("BackupUsagePictures") },
                 { ServerResponseFileTypes.video.ToString(), DictionaryHelper.TryGetDictionaryLine("BackupUsageVideo") },
-                { ServerResponseFileTypes.others.ToString(), DictionaryHelper.TryGetDictionaryLine("BackupUsageOther") }
+                { ServerResponseFileTypes.others.ToString(), DictionaryHelper.TryGetDictionaryLine("BackupUsageOther") },
+                { ServerResponseFileTypes.BackupFreeSpace.ToString(), DictionaryHelper.TryGetDictionaryLine("BackupUsageFreeSpace") }
             };
 
         }

@@ -512,8 +512,7 @@ namespace BackupServer
             var result = new JArray();
             foreach (var category in Categories.Keys.Concat(new[] { "others" }))
                 result.Add(new JObject { ["name"] = category, ["size"] = files.Where(f => Category(f.Path) == category).Sum(f => f.Size) });
-            result.Add(new JObject { ["name"] = "total_used", ["size"] = files.Sum(f => f.Size) });
-            result.Add(new JObject { ["name"] = "total_files_count", ["size"] = files.Count });
+            result.Add(new JObject { ["name"] = "TotalStoredFilesCount", ["size"] = files.Count });
             long stored = account.Devices.Sum(d => d.Files.Values.SelectMany(f => f.Versions)
                 .Sum(v => new FileInfo(Path.Combine(_root, "versions", d.Id, v.Blob)).Length));
             string blocks = Path.Combine(_root, "blocks", account.ClientId);
