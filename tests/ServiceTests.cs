@@ -2,9 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.ServiceModel;
+using System.Text;
 using System.Threading;
 using Common;
 using Common.FileOperations;
@@ -26,6 +28,8 @@ namespace Tests
 
         public ServiceClient()
         {
+            // This process's log stays the service log that it began with and other tests read.
+            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(Common.Logger.LogWriter).TypeHandle);
             Configuration.IsService = false;
             _server = new StandInServer();
             Address = Configuration.System.ContactServer;
@@ -53,7 +57,8 @@ namespace Tests
     {
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "service-" + Guid.NewGuid().ToString("N"));
         private readonly string _lock;
-        private long _logStart;
+        private readonly long _logStart;
+        private readonly DateTime _started = DateTime.Now;
 
         public ServiceProcess(string contactServer, Action<string> prepare = null, bool clientRunning = false)
         {
@@ -96,22 +101,30 @@ namespace Tests
             }
         }
 
-        private static string LogFile => Configuration.CurrentUserConfiguration.FileHandler.GetLogFileName(true);
+        private static string LogFile => Configuration.CurrentUserConfiguration.FileHandler.GetLogFileName(true).Replace('\\', '/');
 
         private static long LogLength() => File.Exists(LogFile) ? new FileInfo(LogFile).Length : 0;
 
         /// <summary>
-        /// The service's log since it started (since the log was last renamed, if it was).
+        /// The service's log since it started. At its size limit the log is renamed to
+        /// servicelogs.nnnn.old and a new one begun, so the files renamed since then come first.
         /// </summary>
         public string Log()
         {
-            using (var stream = new FileStream(LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+            var text = new StringBuilder();
+            var offset = _logStart;
+            foreach (var file in Directory.GetFiles(Path.GetDirectoryName(LogFile), "servicelogs.*.old").Where(f => File.GetLastWriteTime(f) >= _started).OrderBy(f => f).Concat(new[] { LogFile }))
             {
-                if (stream.Length < _logStart)
-                    _logStart = 0;
-                stream.Seek(_logStart, SeekOrigin.Begin);
-                return new StreamReader(stream).ReadToEnd();
+                if (!File.Exists(file))
+                    continue;
+                using (var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+                {
+                    stream.Seek(Math.Min(offset, stream.Length), SeekOrigin.Begin);
+                    text.Append(new StreamReader(stream).ReadToEnd());
+                }
+                offset = 0;
             }
+            return text.ToString();
         }
 
         public string WaitForLog(string text, int seconds = 20)
@@ -183,6 +196,18 @@ namespace Tests
 
         static UserConfiguration User => Configuration.CurrentUserConfiguration;
 
+        /// <summary>
+        /// A second client of the service. Under Mono opening a channel leaves an ambient
+        /// transaction on the calling thread, which SQLite connections opened there later join.
+        /// </summary>
+        static WCFClient OpenChannel(IClientCallback callback)
+        {
+            var channel = new WCFClient(new InstanceContext(callback));
+            channel.Open();
+            System.Transactions.Transaction.Current = null;
+            return channel;
+        }
+
         [Fact]
         public void CheckSituationBringsTheServicesProgressToTheClient()
         {
@@ -241,8 +266,7 @@ namespace Tests
         {
             using (var service = new ServiceProcess(_client.Address))
             {
-                var channel = new WCFClient(new InstanceContext(new Recorder()));
-                channel.Open();
+                var channel = OpenChannel(new Recorder());
                 var settings = File.ReadAllText(FileHandler.SystemSettingsFileName);
                 File.WriteAllText(FileHandler.SystemSettingsFileName, settings.Replace("</SystemSettings>", "<Log><LogDetailLevel>1</LogDetailLevel></Log></SystemSettings>"));
 
@@ -261,8 +285,7 @@ namespace Tests
             using (new ServiceProcess(_client.Address))
             {
                 var recorder = new Recorder();
-                var channel = new WCFClient(new InstanceContext(recorder));
-                channel.Open();
+                var channel = OpenChannel(recorder);
 
                 channel.Join();
                 recorder.WaitFor("ConnectStatus " + (int)ConnectionState.ConnectionOk);
