@@ -63,6 +63,8 @@ namespace Tests
         public ServiceProcess(string contactServer, Action<string> prepare = null, bool clientRunning = false)
         {
             Directory.CreateDirectory(Folder);
+            // The client's folder for its backup lists, as a client that has run before has it.
+            Directory.CreateDirectory(Configuration.CurrentUserConfiguration.FileHandler.BackupFolder);
             foreach (var file in Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "bin")))
                 File.Copy(file, Path.Combine(Folder, Path.GetFileName(file)));
             prepare?.Invoke(Folder);
