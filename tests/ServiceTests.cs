@@ -173,7 +173,11 @@ namespace Tests
             lock (Messages) Messages.Add(message + (path == null ? "" : " " + path));
         }
 
-        public bool ClientIsReady() => true;
+        public bool ClientIsReady()
+        {
+            Message("ClientIsReady");
+            return true;
+        }
 
         public void WaitFor(string message)
         {
@@ -299,12 +303,12 @@ namespace Tests
         }
 
         /// <summary>
-        /// Under Mono the service's ClientIsReady call to a client fails (the reply reaches the
-        /// service's dispatcher instead of the caller), so every joined client is dropped and the
-        /// Close goes to none; the rest of the update runs.
+        /// The service asks the joined clients from its own thread. This process's client is
+        /// stopped once it has sent the command (on Close it would start the updater beside it), so
+        /// the service drops it and a second client answers.
         /// </summary>
         [Fact]
-        public void UpdateAvailableWritesTheLockFileAndStartsTheUpdaterFromTheServiceFolder()
+        public void UpdateAvailableAsksTheClientsSendsThemCloseAndStartsTheUpdaterFromTheServiceFolder()
         {
             var marker = Path.Combine(Path.GetTempPath(), "updater-" + Guid.NewGuid().ToString("N"));
             var lockFile = User.FileHandler.UpdateLockFile;
@@ -317,14 +321,18 @@ namespace Tests
                 Process.Start("chmod", "+x \"" + updater + "\"").WaitForExit();
             }))
             {
+                var recorder = new Recorder();
+                var channel = OpenChannel(recorder);
+                channel.Join();
                 CommunicationManager.UpdateAvailable(update);
+                CommunicationManager.StopConnections();
 
-                for (var end = DateTime.Now.AddSeconds(120); !File.Exists(marker) && DateTime.Now < end; Thread.Sleep(200)) { }
+                recorder.WaitFor("ClientIsReady");
+                recorder.WaitFor("Close " + lockFile);
+                for (var end = DateTime.Now.AddSeconds(30); !File.Exists(marker) && DateTime.Now < end; Thread.Sleep(200)) { }
                 Thread.Sleep(200);
                 Assert.Equal(Path.Combine(service.Folder, "NXUpdater.exe") + " UpdateProgram " + update, File.ReadAllText(marker).Trim());
-                var log = service.Log();
-                Assert.Contains("All clients are ready", log);
-                Assert.Contains("Update Close clients", log);
+                channel.Close();
             }
             File.Delete(marker);
             File.Delete(lockFile);

@@ -21,11 +21,18 @@ namespace Communication.WCF
         public const string PipeHost = "net.pipe://localhost/garsalix/";
         /// <summary>
         /// Under Mono a net.pipe channel cannot carry the duplex session, so there the service and
-        /// WCFClient use TCP on 127.0.0.1; on Windows the named pipe stays.
+        /// WCFClient use TCP on 127.0.0.1, with ReplyCorrelation for the callbacks' replies; on
+        /// Windows the named pipe stays.
         /// </summary>
         public static readonly bool OnMono = Type.GetType("Mono.Runtime") != null;
         public static readonly string Host = OnMono ? "net.tcp://127.0.0.1:8733/garsalix/" : PipeHost;
-        public static System.ServiceModel.Channels.Binding CreateBinding() { return OnMono ? (System.ServiceModel.Channels.Binding)new NetTcpBinding() : new NetNamedPipeBinding(); }
+        public static System.ServiceModel.Channels.Binding CreateBinding()
+        {
+            if (!OnMono) return new NetNamedPipeBinding();
+            var binding = new System.ServiceModel.Channels.CustomBinding(new NetTcpBinding());
+            binding.Elements.Insert(0, new ReplyCorrelation());
+            return binding;
+        }
         static readonly List<User> Users = new List<User>();
         private static User _user;
 
