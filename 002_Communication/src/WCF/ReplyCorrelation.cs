@@ -134,7 +134,8 @@ namespace Communication.WCF
                 var task = Task.Factory.StartNew(s =>
                 {
                     Message message;
-                    return TryReceive(timeout, out message) ? new[] { message } : null;
+                    var received = TryReceive(timeout, out message);
+                    return Tuple.Create(received, message);
                 }, state);
                 if (callback != null) task.ContinueWith(t => callback(t));
                 return task;
@@ -142,23 +143,23 @@ namespace Communication.WCF
 
             public bool EndTryReceive(IAsyncResult result, out Message message)
             {
-                var received = ((Task<Message[]>)result).Result;
-                message = received == null ? null : received[0];
-                return received != null;
+                var received = ((Task<Tuple<bool, Message>>)result).Result;
+                message = received.Item2;
+                return received.Item1;
             }
 
             /// <summary>
             /// One thread at a time reads the inner channel; each message read is kept until the
             /// thread it belongs to takes it. A null message ends the session for every taker.
             /// </summary>
-            private bool Take(Func<Message, bool> wanted, TimeSpan timeout, out Message message)
+            private bool Take(Predicate<Message> wanted, TimeSpan timeout, out Message message)
             {
                 var watch = Stopwatch.StartNew();
                 lock (_gate)
                 {
                     while (true)
                     {
-                        message = _arrived.Find(m => wanted(m));
+                        message = _arrived.Find(wanted);
                         if (message != null)
                         {
                             _arrived.Remove(message);
