@@ -303,40 +303,55 @@ namespace Tests
         }
 
         /// <summary>
-        /// The service asks the joined clients from its own thread. This process's client is
-        /// stopped once it has sent the command (on Close it would start the updater beside it), so
-        /// the service drops it and a second client answers.
+        /// The service asks the joined clients from its own thread, this process's client and a
+        /// second one. The update brings its own updater, which replaces the service's; this
+        /// process's client starts the updater beside it (here a script that notes its arguments).
         /// </summary>
         [Fact]
-        public void UpdateAvailableAsksTheClientsSendsThemCloseAndStartsTheUpdaterFromTheServiceFolder()
+        public void UpdateAvailableAsksTheClientsSendsThemCloseAndStartsTheUpdatersItBrings()
         {
             var marker = Path.Combine(Path.GetTempPath(), "updater-" + Guid.NewGuid().ToString("N"));
+            var clientMarker = marker + "-client";
             var lockFile = User.FileHandler.UpdateLockFile;
             var update = Path.Combine(Path.GetDirectoryName(lockFile.Replace('\\', '/')), "1.2.3.4");
+            var clientUpdater = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "NXUpdater.exe");
             Directory.CreateDirectory(update);
-            using (var service = new ServiceProcess(_client.Address, folder =>
+            Script(Path.Combine(update, "NXUpdater.exe"), "[ -e \"$(echo \"$3\" | tr '\\\\' /)\" ] && echo \"$0 $1 $2\" > '" + marker + "'");
+            File.Move(clientUpdater, clientUpdater + ".real");
+            try
             {
-                var updater = Path.Combine(folder, "NXUpdater.exe");
-                File.WriteAllText(updater, "#!/bin/sh\n[ -e \"$(echo \"$3\" | tr '\\\\' /)\" ] && echo \"$0 $1 $2\" > '" + marker + "'\n");
-                Process.Start("chmod", "+x \"" + updater + "\"").WaitForExit();
-            }))
-            {
-                var recorder = new Recorder();
-                var channel = OpenChannel(recorder);
-                channel.Join();
-                CommunicationManager.UpdateAvailable(update);
-                CommunicationManager.StopConnections();
+                Script(clientUpdater, "echo \"$2\" > '" + clientMarker + "'");
+                using (var service = new ServiceProcess(_client.Address, folder => Script(Path.Combine(folder, "NXUpdater.exe"), "")))
+                {
+                    var recorder = new Recorder();
+                    var channel = OpenChannel(recorder);
+                    channel.Join();
+                    CommunicationManager.UpdateAvailable(update);
 
-                recorder.WaitFor("ClientIsReady");
-                recorder.WaitFor("Close " + lockFile);
-                for (var end = DateTime.Now.AddSeconds(30); !File.Exists(marker) && DateTime.Now < end; Thread.Sleep(200)) { }
-                Thread.Sleep(200);
-                Assert.Equal(Path.Combine(service.Folder, "NXUpdater.exe") + " UpdateProgram " + update, File.ReadAllText(marker).Trim());
-                channel.Close();
+                    recorder.WaitFor("ClientIsReady");
+                    recorder.WaitFor("Close " + lockFile);
+                    for (var end = DateTime.Now.AddSeconds(30); !(File.Exists(marker) && File.Exists(clientMarker)) && DateTime.Now < end; Thread.Sleep(200)) { }
+                    Thread.Sleep(200);
+                    Assert.Equal(Path.Combine(service.Folder, "NXUpdater.exe") + " UpdateProgram " + update, File.ReadAllText(marker).Trim());
+                    Assert.Equal(lockFile, File.ReadAllText(clientMarker).Trim());
+                    channel.Close();
+                }
             }
-            File.Delete(marker);
-            File.Delete(lockFile);
-            Directory.Delete(update, true);
+            finally
+            {
+                File.Delete(clientUpdater);
+                File.Move(clientUpdater + ".real", clientUpdater);
+                File.Delete(marker);
+                File.Delete(clientMarker);
+                File.Delete(lockFile);
+                Directory.Delete(update, true);
+            }
+        }
+
+        static void Script(string file, string command)
+        {
+            File.WriteAllText(file, "#!/bin/sh\n" + command + "\n");
+            Process.Start("chmod", "+x \"" + file + "\"").WaitForExit();
         }
 
         [Fact]

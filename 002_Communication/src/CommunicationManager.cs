@@ -59,11 +59,11 @@ namespace Communication
 						// Splitting the command line on quotes and dropping empty parts leaves the
 						// executable path first when it was quoted, e.g. "\"C:\\App\\client.exe\"
 						// -x" gives "C:\\App\\client.exe". That path goes to the updater quoted,
-						// followed by the update path.
+						// followed by the update path, quoted too.
 						var str = Environment.CommandLine.Split(new char[] { '\"' },StringSplitOptions.RemoveEmptyEntries);
 						System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
 						{
-							Arguments = "\""+str[0] + "\" " + path,
+							Arguments = "\""+str[0] + "\" \"" + path + "\"",
 							FileName = AppDomain.CurrentDomain.BaseDirectory + "NXUpdater.exe"
 						});
 					}

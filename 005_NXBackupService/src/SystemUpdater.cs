@@ -33,8 +33,8 @@ namespace NXBackupService
                 if (File.Exists(fileName))
                 {
                     LogWriter.LogEntry("Start update. Update updater", LogDetailLevel.Always);
-                    Functions.DeleteFileIfExists(AppDomain.CurrentDomain.BaseDirectory + "NXUpdater.exe");
-                    File.Move(fileName, AppDomain.CurrentDomain.BaseDirectory + "NXUpdater.exe");
+                    Functions.DeleteFileIfExists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "NXUpdater.exe"));
+                    File.Move(fileName, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "NXUpdater.exe"));
                 }
 
                 LogWriter.LogEntry("Start update. Stop backup", LogDetailLevel.Always);

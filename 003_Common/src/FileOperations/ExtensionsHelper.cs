@@ -795,11 +795,11 @@ namespace Common.FileOperations
             // written and the later Load in XmlDoc throws, falling into its catch.
             Common.Util.Functions.DeleteFileIfExists(_userConfiguration.FileHandler.BackupCommonExtensionFileName);
             string file = string.Empty;
-            if (File.Exists(currentDirectory + "CommonExtensions.xml"))
+            if (File.Exists(Path.Combine(currentDirectory, "CommonExtensions.xml")))
             {
                 file = "CommonExtensions.xml";
             }
-            else if (File.Exists(currentDirectory + "DefaultExtensions.xml"))
+            else if (File.Exists(Path.Combine(currentDirectory, "DefaultExtensions.xml")))
             {
                 file = "DefaultExtensions.xml";
             }
@@ -816,7 +816,7 @@ namespace Common.FileOperations
                         fi.Directory.Create();
                     }
                     _userConfiguration.FileHandler.Copy(
-                        currentDirectory + file,
+                        Path.Combine(currentDirectory, file),
                         _userConfiguration.FileHandler.BackupCommonExtensionFileName);
                 }
                 catch (Exception ex)
@@ -828,7 +828,7 @@ namespace Common.FileOperations
 
                 // Loaded from the install folder, not the copy, so the document holds the template
                 // even when the copy failed.
-                _xmlDoc.Load(currentDirectory + file);
+                _xmlDoc.Load(Path.Combine(currentDirectory, file));
                 exclude = XmlHelper.GetDocumentElementByName(_xmlDoc, "includefolders");
                 foreach (string folder in sysDirectory)
                 {

@@ -513,7 +513,7 @@ namespace Common.FileOperations
 
         public string DefaultExtensionFileName
         {
-            get { return AppDomain.CurrentDomain.BaseDirectory + @"DefaultExtensions.xml"; }
+            get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"DefaultExtensions.xml"); }
         }
 
         public string BackupCommonExtensionFileName
@@ -558,7 +558,7 @@ namespace Common.FileOperations
 
         public string EndUserAgreementFileName
         {
-            get { return AppDomain.CurrentDomain.BaseDirectory + @"End user agreement.rtf"; }
+            get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"End user agreement.rtf"); }
         }
 
         public string GetLogFileName(bool service)

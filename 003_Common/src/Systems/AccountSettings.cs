@@ -586,8 +586,8 @@ namespace Common.Systems
                 {
                     rk.SetValue(KeyClientId, ClientId);
                     rk.SetValue(KeyDeviceId, DeviceId);
-                    rk.SetValue(KeySerialNumber, SerialNumber);
-                    rk.SetValue(KeyComputerUUID, ComputerUUID);
+                    rk.SetValue(KeySerialNumber, SerialNumber ?? string.Empty);
+                    rk.SetValue(KeyComputerUUID, ComputerUUID ?? string.Empty);
                     rk.SetValue(KeyDeviceWord, Security.EncryptSecureString(Password));
                     rk.SetValue(KeyUserCipher, Security.EncryptSecureString(UserEncryptionKey));
                     rk.SetValue(KeyAccountCipher, Security.EncryptSecureString(AccountEncryptionKey));
