@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
+using Common;
 using Common.Backup;
 using Common.Systems;
 using Common.Util;
@@ -104,6 +105,24 @@ namespace Tests
                 var version = new MemoryStream();
                 Assert.True(server.GetFileVersionBin(@"C:\docs\a.txt", 0, version));
                 Assert.Equal("first", Encoding.UTF8.GetString(version.ToArray()));
+            }
+        }
+
+        [Fact]
+        public void StatisticsHoldTheUsageAndALabelForEveryEntryTheDashboardDraws()
+        {
+            using (new StandInServer())
+            {
+                StandInServer.SignIn("statistics");
+                Assert.True(CommunicationManager.Server.UpdateFileVersion(@"C:\docs\a.txt", Record("text"), DateTime.Now, 4));
+                Assert.True(CommunicationManager.Server.UpdateFileVersion(@"C:\docs\b.bin", Record("binary"), DateTime.Now, 6));
+
+                var statistic = CommunicationManager.GetStatisticsByCategories(false);
+                statistic.ClearZero();
+                Assert.Equal(10, statistic.Statistic.Single(s => s.name == ServerResponseFileTypes.BackupUsage.ToString()).size);
+                var notDrawn = new[] { ServerResponseFileTypes.TotalStoredFilesCount, ServerResponseFileTypes.BackupUsage, ServerResponseFileTypes.currentOverall }.Select(t => t.ToString());
+                var labels = DictionaryOfTypes.GetDictionary();
+                Assert.All(statistic.Statistic.Where(s => !notDrawn.Contains(s.name)), s => Assert.True(labels.ContainsKey(s.name), s.name));
             }
         }
 

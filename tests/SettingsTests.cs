@@ -91,6 +91,46 @@ namespace Tests
         }
 
         [Fact]
+        public void ASignInLastsIntoTheNextClientProcess()
+        {
+            using (new StandInServer())
+            {
+                StandInServer.SignIn("next-process");
+                var signedIn = Configuration.CurrentUserConfiguration.PersonalAccountSettings;
+                Configuration.IsService = false;
+                try
+                {
+                    var loaded = new UserConfiguration(Configuration.CurrentUserConfiguration.UserConfigPath).PersonalAccountSettings;
+                    Assert.Equal(signedIn.DeviceId, loaded.DeviceId);
+                    Assert.Equal(signedIn.Password.ToInsecureString(), loaded.Password?.ToInsecureString());
+                    Assert.Equal(signedIn.AccountEncryptionKey.ToInsecureString(), loaded.AccountEncryptionKey?.ToInsecureString());
+                }
+                finally
+                {
+                    Configuration.IsService = true;
+                }
+            }
+        }
+
+        [Fact]
+        public void ANewInstallationsBackupSettingsHoldEveryCategoryAndLeaveNoFileTypeOut()
+        {
+            var configuration = Configuration.CurrentUserConfiguration;
+            DeleteFiles(configuration.FileHandler.BackupCommonExtensionFileName);
+            Configuration.IsService = false;
+            try
+            {
+                var categories = new ExtensionsHelper(configuration).GetExtensionsWithCategory();
+                Assert.Equal(ExtensionsHelper.ExtensionsCategories, categories.Keys);
+                Assert.All(categories.Values, Assert.Empty);
+            }
+            finally
+            {
+                Configuration.IsService = true;
+            }
+        }
+
+        [Fact]
         public void GetElementParameterLeavesTheValueOfAMissingOrEmptyElement()
         {
             var document = new XmlDocument { InnerXml = "<SystemSettings><Connecting><Port>81</Port><Empty /></Connecting></SystemSettings>" };

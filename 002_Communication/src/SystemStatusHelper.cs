@@ -348,11 +348,11 @@ namespace Communication
             Warning = 2,
             Error = 3,
             Idle = 4,
-            NoBackup = 5,
+            NoBackup = Inactive,
             Stopped = 6,
-            Blocked = 7,
+            Blocked = Error,
             LoggedOut = 8,
-            LoginIssue = 9
+            LoginIssue = Warning
         }
     }
 }

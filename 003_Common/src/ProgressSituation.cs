@@ -46,7 +46,7 @@ namespace Common
             start = Backup,
             RunningRestore = Restore,
             RestoreInProgress = Restore,
-            RestoreRun = Restore,
+            RestoreRun = Backup,
             RestoringFiles = Restore
         }
 

@@ -77,7 +77,7 @@ namespace DrariZo
         public void AddADUserControl()
         {
             var control = new ADUserControl();
-            control.btnNextClick += LoginFinished;
+            control.btnNextClick += WizardFinishWork;
             GridControls.Children.Clear();
             GridControls.Children.Add(control);
         }

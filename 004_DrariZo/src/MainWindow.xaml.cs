@@ -173,6 +173,11 @@ namespace DrariZo
             
             gMainControl.Children.Clear();
             var selectDeviceControl = new SelectDeviceControl();
+            if (selectDeviceControl.NotNeeded)
+            {
+                SelectDeviceControlOnBtnNextClick(!selectDeviceControl.IsFirstInstallation());
+                return;
+            }
             selectDeviceControl.BtnNextClick += SelectDeviceControlOnBtnNextClick;
             gMainControl.Children.Add(selectDeviceControl);
         }

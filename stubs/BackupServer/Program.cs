@@ -53,7 +53,8 @@
 //                        files under them, ext without dot, size = larger than)
 //   undelete             file* -> ok: clears the marks
 //   get_statistic_by_categories -> [{"name","size"}]: documents, music, email, pictures, video,
-//                        others, TotalStoredFilesCount, currentOverall (bytes stored)
+//                        others, BackupUsage (their sizes together), TotalStoredFilesCount,
+//                        currentOverall (bytes stored)
 //   get_top10            category, page -> the 10 largest files of that page [{"name","size"}]
 // Requests split by the client (multipart=i&partcount=n, or finalpart=False..True) each get ok;
 // finalpart pieces are joined in order before the request is handled.

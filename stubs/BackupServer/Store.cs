@@ -512,6 +512,8 @@ namespace BackupServer
             var result = new JArray();
             foreach (var category in Categories.Keys.Concat(new[] { "others" }))
                 result.Add(new JObject { ["name"] = category, ["size"] = files.Where(f => Category(f.Path) == category).Sum(f => f.Size) });
+            // No licence space is granted, so the usage is what the categories hold: no free space.
+            result.Add(new JObject { ["name"] = "BackupUsage", ["size"] = files.Sum(f => f.Size) });
             result.Add(new JObject { ["name"] = "TotalStoredFilesCount", ["size"] = files.Count });
             long stored = account.Devices.Sum(d => d.Files.Values.SelectMany(f => f.Versions)
                 .Sum(v => new FileInfo(Path.Combine(_root, "versions", d.Id, v.Blob)).Length));

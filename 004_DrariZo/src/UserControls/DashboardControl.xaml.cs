@@ -355,7 +355,7 @@ namespace DrariZo.UserControls
                                 ? Visibility.Visible
                                 : Visibility.Collapsed;
                         }
-                        else if (item.name != ServerResponseFileTypes.BackupUsage.ToString())
+                        else if (item.name != ServerResponseFileTypes.BackupUsage.ToString() && item.name != ServerResponseFileTypes.currentOverall.ToString())
                         {
                             backedupUsed += item.size;
                             points.Add(new ChartValues
