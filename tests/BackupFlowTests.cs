@@ -28,6 +28,13 @@ namespace Tests
             try
             {
                 StandInServer.SignIn("backup-" + Guid.NewGuid().ToString("N"));
+                // Nothing waits in the backup lists: the service tests leave a file queued there
+                // that their licence never lets through, and a backup would send it along.
+                var lists = Directory.CreateDirectory(Configuration.CurrentUserConfiguration.FileHandler.BackupFolder);
+                foreach (var list in lists.GetFiles("*.list"))
+                {
+                    list.Delete();
+                }
                 Directory.CreateDirectory(Path.Combine(_source, "sub"));
                 new Random(7).NextBytes(_big);
                 File.WriteAllBytes(Path.Combine(_source, "big.bin"), _big);
