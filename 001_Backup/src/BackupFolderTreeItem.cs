@@ -113,7 +113,7 @@ namespace Backup
             bool? state = null;
             for (int i = 0; i < Children.Count; ++i)
             {
-                var current = ((BackupFolderTreeItem)Children[i]).IsChecked;
+                var current = ChildItem(i).IsChecked;
                 if (i == 0) state = current;
                 else if (state != current) { state = null; break; }
             }
@@ -146,9 +146,9 @@ namespace Backup
             IsChecked = false;
             if (Children == null) return;
 
-            foreach (var child in Children.Cast<BackupFolderTreeItem>())
+            for (int i = 0; i < Children.Count; i++)
             {
-                child.ResetSelection();
+                ChildItem(i).ResetSelection();
             }
         }
 
@@ -188,7 +188,7 @@ namespace Backup
                 selected = null;
             }
 
-            if (Children == null) return false;
+            if (Children == null) { IsChecked = selected; return false; }
 
             if (Children.Cast<BackupFolderTreeItem>().Any(child => child.SetOriginalSelection(notBackup, toBackup)))
             {
@@ -208,6 +208,14 @@ namespace Backup
             if (PropertyChanged != null) PropertyChanged(this, new PropertyChangedEventArgs(prop));
         }
 
+        private BackupFolderTreeItem ChildItem(int i)
+        {
+            if (Children[i] is BackupFolderTreeItem item) return item;
+            item = FromBackUpFolder(Children[i]);
+            Children[i] = item;
+            return item;
+        }
+
         public static BackupFolderTreeItem FromBackUpFolder(BackupFolder subFolder)
         {
             var bfti = new BackupFolderTreeItem
@@ -220,6 +228,7 @@ namespace Backup
                 Size = subFolder.Size,
                 Type = subFolder.Type,
                 Files = subFolder.Files,
+                ParentFolder = subFolder.ParentFolder,
                 IsEnabled = true,
                 ToDelete = subFolder.ToDelete,
                 ItemsFetched = subFolder.ItemsFetched
@@ -228,14 +237,22 @@ namespace Backup
 
             // The Files list is the same object as the source's, and its files are re-parented to
             // the new item.
-            foreach (var file in bfti.Files)
+            if (bfti.Files != null)
             {
-                file.ParentFolder = bfti;
+                foreach (var file in bfti.Files)
+                {
+                    file.ParentFolder = bfti;
+                }
             }
 
-            foreach (var child in subFolder.Children)
+            if (subFolder.Children != null)
             {
-                bfti.Children.Add(FromBackUpFolder(child));
+                foreach (var child in subFolder.Children)
+                {
+                    var converted = FromBackUpFolder(child);
+                    converted.ParentFolder = bfti;
+                    bfti.Children.Add(converted);
+                }
             }
 
             return bfti;
