@@ -28,6 +28,8 @@ namespace Backup
 
         private volatile Dictionary<string, BackupWorker> _workerDict = new Dictionary<string, BackupWorker>();
 
+        private readonly object _workerDictLock = new object();
+
         private Thread _managedThread;
 
         public bool BackupInProgress;
@@ -107,6 +109,7 @@ namespace Backup
                 // Blocks new backups until YouCanBackup is called; running workers are only asked
                 // to cancel.
                 _canBackup = false;
+                lock (_workerDictLock)
                 foreach (var pair in _workerDict)
                 {
                     BackupWorker worker = _workerDict[pair.Key];
@@ -176,8 +179,9 @@ namespace Backup
                         MaxBackupThreadCount = MaxThreadCountPerUser(_workerDict.Keys.Count + 1)
                     };
                     backupWorker.Finished += Finished;
-                    if (!_workerDict.ContainsKey(userConfigPath))
-                        _workerDict.Add(userConfigPath, backupWorker);
+                    lock (_workerDictLock)
+                        if (!_workerDict.ContainsKey(userConfigPath))
+                            _workerDict.Add(userConfigPath, backupWorker);
                 }
                 // Clears a cancel or pause left over from an earlier run so the reused worker can
                 // go on.
@@ -233,7 +237,10 @@ namespace Backup
                     // Caps are only lowered here for workers already running more threads than the
                     // current fair share; cancelled workers are neither capped nor counted.
                     int maxThreadCountForEachUser = MaxThreadCountPerUser(_workerDict.Count);
-                    foreach (var pair in _workerDict.Where(backupWorker => !backupWorker.Value.Cancel))
+                    KeyValuePair<string, BackupWorker>[] workers;
+                    lock (_workerDictLock)
+                        workers = _workerDict.ToArray();
+                    foreach (var pair in workers.Where(backupWorker => !backupWorker.Value.Cancel))
                     {
                         if (pair.Value.RealThreadCount > maxThreadCountForEachUser)
                             pair.Value.MaxBackupThreadCount = maxThreadCountForEachUser;
@@ -246,7 +253,7 @@ namespace Backup
                     {
                         int oldThreadCount = threadcount;
 
-                        foreach (var pair in _workerDict.Where(backupWorker => !backupWorker.Value.Cancel))
+                        foreach (var pair in workers.Where(backupWorker => !backupWorker.Value.Cancel))
                         {
                             if (pair.Value.MaxBackupThreadCount < pair.Value.ThreadNeedToBackup)
                             {
@@ -296,7 +303,8 @@ namespace Backup
                     // A cancelled worker stays registered so a later StartBackup for the same user
                     // reuses it; it is removed anyway once StopAllBackup has disabled backups.
                     if ((!sender.Cancel) || !_canBackup)
-                        _workerDict.Remove(sender.UserConfiguration.UserConfigPath);
+                        lock (_workerDictLock)
+                            _workerDict.Remove(sender.UserConfiguration.UserConfigPath);
 
                     var errorList = SQLiteHelper.GetErrorList(true, sender.UserConfiguration.PersonalSettings, null);
                     if (errorList == null || errorList.Count == 0)
@@ -350,7 +358,7 @@ namespace Backup
                 LogWriter.LogEntry(String.Format("Exception in BackupManager.StartService - InvalidOperationException: {0}", e), LogDetailLevel.Debug);
                 return false;
             }
-            catch (System.TimeoutException e)
+            catch (System.ServiceProcess.TimeoutException e)
             {
                 LogWriter.LogEntry(String.Format("Exception in BackupManager.StartService - TimeoutException: {0}", e), LogDetailLevel.Debug);
                 return false;
@@ -375,7 +383,7 @@ namespace Backup
                 LogWriter.LogEntry(String.Format("StopService: Exception in BackupManager.StartService - InvalidOperationException: {0}", e), LogDetailLevel.Normal);
                 return false;
             }
-            catch (System.TimeoutException e)
+            catch (System.ServiceProcess.TimeoutException e)
             {
                 LogWriter.LogEntry(String.Format("StopService: Exception in BackupManager.StartService - TimeoutException: {0}", e), LogDetailLevel.Normal);
                 return false;
@@ -403,9 +411,12 @@ namespace Backup
         {
             try
             {
-                foreach (var pair in _workerDict)
-                    pair.Value.Cancel = true;
-                _workerDict.Clear();
+                lock (_workerDictLock)
+                {
+                    foreach (var pair in _workerDict)
+                        pair.Value.Cancel = true;
+                    _workerDict.Clear();
+                }
             }
             catch (Exception e)
             {
