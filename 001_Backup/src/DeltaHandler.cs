@@ -440,6 +440,7 @@ namespace Backup
                         }
                         _userConfig.ProgressSituation.RestoreBlockDownloaded(block.Length);
                     }
+                    fs.SetLength(fs.Position);
                     fs.Flush();
                     fs.Close();
                 }
@@ -717,11 +718,16 @@ namespace Backup
                     {
                         if (Cancel)
                             return false;
-                        // The missing blocks are reread and counted in progress here, but their
-                        // data is not queued; the next round checks the server again.
+                        // The missing blocks are reread, counted in progress and queued for upload
+                        // again; the next round checks the server again.
                         var data = new byte[block.Length];
                         bs.Seek(block.Offset, SeekOrigin.Begin);
                         bs.Read(data, 0, block.Length);
+                        using (var blockData = new MemoryStream(data))
+                        {
+                            if (!SendDataBlock(blockData, block))
+                                LogWriter.LogEntry("Exception in CheckAllBlocks. Can not upload blocks" + ErrorText, LogDetailLevel.Debug);
+                        }
 
                         FileProgress.BlocksProgress += block.Length;
                         if (!Cancel)
@@ -764,6 +770,7 @@ namespace Backup
             try
             {
                 bool fileChanged = false;
+                var unchangedParts = new List<KeyValuePair<FilePart, List<FileBlock>>>();
                 foreach (var part in _file.FileParts)
                 {
                     if (Cancel) return false;
@@ -828,6 +835,8 @@ namespace Backup
                         // still counts as a change.
                         if (updatedFileBlocks.Count > 0 || bufferedFileStream.Length == 0)
                             fileChanged = true;
+                        else
+                            unchangedParts.Add(new KeyValuePair<FilePart, List<FileBlock>>(part, previousFileBlocks));
                     }
                 }
 
@@ -837,6 +846,9 @@ namespace Backup
                     LogWriter.LogEntry("File was not changed." + _file.FileName, LogDetailLevel.Debug);
                     return true;
                 }
+
+                foreach (var unchanged in unchangedParts)
+                    unchanged.Key.FileBlocks.AddRange(unchanged.Value);
 
                 if (!CheckAllBlocks())
                 {
