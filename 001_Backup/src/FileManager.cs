@@ -580,7 +580,7 @@ namespace Backup
 
                 foreach (BackupFolderTreeItem folder in Folders)
                 {
-                    if (!IsExternalDriveByPath(folder.Path))
+                    if (folder.Type == BackupItemType.NetworkDrive || !IsExternalDriveByPath(folder.Path))
                     {
                         // External drive roots are skipped. The excluded list goes through
                         // ReplaceUSBId a second time here.
