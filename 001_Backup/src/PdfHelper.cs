@@ -298,7 +298,7 @@ namespace Backup
                 System.Security.Cryptography.SHA256 sha256 = System.Security.Cryptography.SHA256.Create();
                 foreach (FileInfo file in files)
                 {
-                    using (FileStream fileStream = file.Open(FileMode.Open))
+                    using (FileStream fileStream = file.Open(FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                     {
                         // Hashing begins at the first byte of each file.
                         fileStream.Position = 0;
@@ -444,7 +444,7 @@ namespace Backup
                         }
                         fs.Position = nextPosition;
                         BufferedStream bs = new BufferedStream(fs, CountToRead);
-                        bs.Read(buffer, 0, CountToRead);
+                        bs.Read(buffer, 0, count);
 
                         int startIndex = 0;
                         // After widening, the search starts just before the newly added bytes.
@@ -463,7 +463,7 @@ namespace Backup
 
                             prevIndex = Backup.PdfHelper.IndexOfSubArray(buffer, Backup.PdfHelper.PREVarray, indexOfEndStream + 7);
                             prevIndex += 4;
-                            nextPosition = Backup.PdfHelper.IndexOfSubArrayForEndingBytes(buffer, Backup.PdfHelper.PREV_end1, Backup.PdfHelper.PREV_end2, Backup.PdfHelper.PREV_end3, prevIndex + 4);
+                            nextPosition = Backup.PdfHelper.IndexOfSubArrayForEndingBytes(buffer, Backup.PdfHelper.PREV_end1, Backup.PdfHelper.PREV_end2, Backup.PdfHelper.PREV_end3, prevIndex);
                             if (nextPosition < 0 || nextPosition >= fs.Length)
                             {
                                 break;
@@ -589,7 +589,7 @@ namespace Backup
                     }
                     fs.Position = nextPosition;
                     BufferedStream bs = new BufferedStream(fs, CountToRead);
-                    bs.Read(buffer, 0, CountToRead);
+                    bs.Read(buffer, 0, count);
 
                     int startIndex = 0;
                     indexOfEndStream = (countToRead2 == 0) ? Backup.PdfHelper.IndexOfSubArray(buffer, Backup.PdfHelper.trailer, startIndex + 4) : Backup.PdfHelper.IndexOfSubArray(buffer, Backup.PdfHelper.trailer, buffer.Length - countToRead2 - 10);
