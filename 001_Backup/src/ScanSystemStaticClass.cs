@@ -41,8 +41,10 @@ namespace Backup {
           #region Work with Networks
           // Network and removable drive names are rewritten only after the filter check, because
           // the backup rules are matched against the local path as the watcher reported it.
-          oldFile = NetworkDriveStaticClass.UpdateNetworkFileName(oldFile, NetworkPaths);
-          newFile = NetworkDriveStaticClass.UpdateNetworkFileName(newFile, NetworkPaths);
+          lock(NetworkPaths) {
+            oldFile = NetworkDriveStaticClass.UpdateNetworkFileName(oldFile, NetworkPaths);
+            newFile = NetworkDriveStaticClass.UpdateNetworkFileName(newFile, NetworkPaths);
+          }
 
           if(config.BackupFilter.ListUsb != null && config.BackupFilter.ListUsb.Count > 0 && config.BackupFilter.ListUsb.Any(x => (x.DiskType == DriveType.Removable) && newFile.StartsWith(x.DiskName))) {
             DiskInfo info = config.BackupFilter.ListUsb.FirstOrDefault(x => newFile.StartsWith(x.DiskName));
@@ -78,8 +80,10 @@ namespace Backup {
           }
 
           #region Work with Networks
-          oldFile = NetworkDriveStaticClass.UpdateNetworkFileName(oldFile, NetworkPaths);
-          newFile = NetworkDriveStaticClass.UpdateNetworkFileName(newFile, NetworkPaths);
+          lock(NetworkPaths) {
+            oldFile = NetworkDriveStaticClass.UpdateNetworkFileName(oldFile, NetworkPaths);
+            newFile = NetworkDriveStaticClass.UpdateNetworkFileName(newFile, NetworkPaths);
+          }
 
           if(config.BackupFilter.ListUsb != null && config.BackupFilter.ListUsb.Count > 0 && config.BackupFilter.ListUsb.Any(x => (x.DiskType == DriveType.Removable) && newFile.StartsWith(x.DiskName))) {
             DiskInfo info = config.BackupFilter.ListUsb.FirstOrDefault(x => newFile.StartsWith(x.DiskName));
@@ -93,11 +97,11 @@ namespace Backup {
             case "Renamed":
               //Переименование файла
               ar.RenameFile(oldFile, newFile, saveDetected);
-              break;
+              return;
             case "Deleted":
               //Удаление файла
               ar.DeleteFile(newFile, saveDetected);
-              break;
+              return;
             default:
               // A changed system file goes to the slow backup list instead of the normal one;
               // every other type falls through to AddFile below.
@@ -193,9 +197,11 @@ namespace Backup {
 
         /// Загрузка сохраненных данных по сетевым дискам и их сетевым путям
         var networks = extensionsHelper.NetworkDrivesList;
-        NetworkPaths.Clear();
-        foreach(string drive in networkDrivesList) {
-          NetworkPaths.Add(new NetworkDrive(drive, NetworkDriveStaticClass.GetUNCPath(drive)));
+        lock(NetworkPaths) {
+          NetworkPaths.Clear();
+          foreach(string drive in networkDrivesList) {
+            NetworkPaths.Add(new NetworkDrive(drive, NetworkDriveStaticClass.GetUNCPath(drive)));
+          }
         }
 
         /// Проверяем, а изменились ли сетевые папки?
