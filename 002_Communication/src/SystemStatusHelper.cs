@@ -216,7 +216,7 @@ namespace Communication
         }
 
         /// <summary>
-        /// Subscribes to the shared events once per process; OtherErrorsState starts false until
+        /// Subscribes to the shared events once per process; OtherErrorsState starts true until
         /// the first check.
         /// </summary>
         static SystemStatusHelper()
@@ -225,7 +225,7 @@ namespace Communication
             CommonEvents.AuthorizeIsNeed += CommonEventsOnAuthorizeIsNeed;
             CommonEvents.AuthorizeIsOk += CommonEventsOnAuthorizeIsOk;
             OtherErrorsMessage = "OK";
-            OtherErrorsState = false;
+            OtherErrorsState = true;
         }
 
         private static bool _authIsNeed =false;
