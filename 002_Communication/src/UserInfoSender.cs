@@ -32,7 +32,7 @@ namespace Communication
 
                 // AddDays(0) leaves the date unchanged, so this compares the stored collect date
                 // with now.
-                if (_settings.LastCollectDate.AddDays(0) < DateTime.Now)
+                if (_settings.LastCollectDate.AddDays(0) > DateTime.Now)
                 {
                     LogWriter.LogEntry("Sending user info. There is not time to sending User info.", LogDetailLevel.Minimal);
                     return;
