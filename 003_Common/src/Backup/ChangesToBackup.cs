@@ -52,15 +52,20 @@ namespace Common.Backup
                 {
                     // In a later session, a file that is queued but not yet handed out moves to
                     // the secondary list, so it is backed up after the newer scan is promoted. A
-                    // file already on backup stays put, and the new change is dropped.
-                    if (!isFirstScan && !existing.OnBackup)
+                    // file already on backup stays put, and the new change is queued to the
+                    // secondary list.
+                    if (!isFirstScan)
                     {
-                        dict.Remove(existing);
-                        FilesToBackupCount--;
-                        FilesToBackupLength -= existing.Length;
+                        if (!existing.OnBackup)
+                        {
+                            dict.Remove(existing);
+                            FilesToBackupCount--;
+                            FilesToBackupLength -= existing.Length;
+                        }
 
-                        // The count and length were just decremented and are incremented again by
-                        // AddToSecondaryList, so the totals stay balanced.
+                        // When the queued copy was removed, the count and length were just
+                        // decremented and are incremented again by AddToSecondaryList, so the
+                        // totals stay balanced.
                         AddToSecondaryList(file, path);
                     }
                     return;
