@@ -105,13 +105,16 @@ namespace Common.Backup
 
         public List<BackupFile> GetList()
         {
-            // This read is not under thisLock, unlike the other members.
-            var result = new List<BackupFile>(FilesToRestoreCount);
-            foreach (var dict in _filesToRestoreDict)
+            // This read is under thisLock, like the other members.
+            lock (thisLock)
             {
-                result.AddRange(dict.Value);
+                var result = new List<BackupFile>(FilesToRestoreCount);
+                foreach (var dict in _filesToRestoreDict)
+                {
+                    result.AddRange(dict.Value);
+                }
+                return result;
             }
-            return result;
         }
 
         public BackupFile GetNext()
@@ -210,7 +213,7 @@ namespace Common.Backup
                         }
                         match++;
                     }
-                    if (match != _filesToRestoreDict.Count())
+                    if (match == 0 || match != _filesToRestoreDict.Count())
                     {
                         break;
                     }
