@@ -38,7 +38,7 @@ namespace Common.Backup
 
         public static FilePart FromVerFileString(string verFileLine)
         {
-            if (verFileLine[0] != '1')
+            if (verFileLine.Length == 0 || verFileLine[0] != '1')
                 return null;
 
             var els = verFileLine.Trim().Split('|');
