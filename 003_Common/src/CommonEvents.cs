@@ -60,7 +60,7 @@ namespace Common
         public static event UserSettingsSavedEventHandler UserSettingsSaved;
         
         /// <summary>
-        /// Unlike the other events, FireSendIBAS calls this without a null check.
+        /// Like the other events, FireSendIBAS raises this only when a handler is attached.
         /// </summary>
         public delegate void ForceSendIBASEventHandler();
         public static event ForceSendIBASEventHandler ForceSendIBAS;
@@ -158,11 +158,12 @@ namespace Common
         }
 
         /// <summary>
-        /// Throws NullReferenceException when no handler is subscribed.
+        /// Does nothing when no handler is subscribed.
         /// </summary>
         internal static void FireSendIBAS()
         {
-            ForceSendIBAS();
+            if (ForceSendIBAS != null)
+                ForceSendIBAS();
         }
         #endregion
 
