@@ -82,7 +82,7 @@ namespace Common
             device.parseJObjectItem("DeviceEncripting", ref result.DeviceEncripting);
             // Spaces are turned back into '+' because the stored value can come back with '+' read
             // as a space; without this the check against Phrase fails.
-            result.DeviceEncripting = result.DeviceEncripting.Replace(' ', '+');
+            result.DeviceEncripting = result.DeviceEncripting?.Replace(' ', '+');
             // Default used when "DeviceType" is absent from the JSON.
             int type = (int)DeviceType.NotInAdComputer;
             device.parseJObjectItem("DeviceType", ref type);
