@@ -254,7 +254,10 @@ namespace Common.FileOperations
         /// </summary>
         public void FlushDetected()
         {
-            WriteToDetectedFile();
+            lock (StringLocker)
+            {
+                WriteToDetectedFile();
+            }
         }
 
         /// <summary>
@@ -780,6 +783,7 @@ namespace Common.FileOperations
                         // Prevent Changes from Leaking too early into a session. Pause until the session is written.
                         while (ChangesToBackup.FilesToBackupCount > 70000)
                         {
+                            if (Cancel) return;
                             if (!IsSavedToBackupingFile)
                             {
                                 ChangesToBackup.FoldersToBackup.Clear();
