@@ -1555,9 +1555,9 @@ namespace Common.FileOperations
                     XmlHelper.UpdateOrCreateElement(settings, "networkdrives", this.IsNeedToBackupNetworkDrives.ToString());
 
 
-                    // When the payload has no "size", size keeps its value of 0 and is applied as
-                    // the new limit.
-                    long size = 0;
+                    // When the payload has no "size", size keeps the current limit, so nothing
+                    // changes.
+                    long size = this.MaxSize;
                     JsonHelper.parseJObjectItem(items, "size", ref size);
                     // This saves the document to disk on its own, before the remaining server
                     // items are written.
