@@ -41,8 +41,8 @@ namespace Common.FileOperations
              }
             if (Name != null)
             {
-                // Replace removes every occurrence of Name, not just the trailing one.
-                Path = file.Replace(Name, "");
+                // Only the trailing Name is removed from the path.
+                Path = file.Substring(0, file.Length - Name.Length);
 
                 // Names longer than 70 characters are cut to 70 and get "..." appended, giving 73
                 // characters in all.
