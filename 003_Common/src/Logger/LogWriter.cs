@@ -46,6 +46,7 @@ namespace Common.Logger
                 CurrentCulture = Thread.CurrentThread.CurrentCulture,
                 CurrentUICulture = Thread.CurrentThread.CurrentUICulture
             };
+            _threadRunned = true;
             _checkThread.Start();
         }
 
@@ -185,7 +186,14 @@ namespace Common.Logger
                         if (!File.Exists(_logFileName))
                             continue;
                         extensionlessFileName = Path.GetDirectoryName(_logFileName) + "\\" + Path.GetFileNameWithoutExtension(_logFileName);
-                        lastNum = GetLastOldLogNum(extensionlessFileName);
+                        try
+                        {
+                            lastNum = GetLastOldLogNum(extensionlessFileName);
+                        }
+                        catch (Exception ex)
+                        {
+                            LogEntry(string.Format("Exception in CheckFileSize: {0}", ex.ToString()), LogDetailLevel.Trivial);
+                        }
                     }
 
 
@@ -249,7 +257,7 @@ namespace Common.Logger
                         {
                             // Keeps a share of files proportional to the size overshoot, e.g. 10
                             // files compressing to 9.6 MB keep ceil(10*0.5)=5 and remove 5.
-                            var toRemove = heap.Count - ((int)Math.Ceiling(heap.Count * (4800000.0 / file.Length)));
+                            var toRemove = Math.Max(1, heap.Count - ((int)Math.Ceiling(heap.Count * (4800000.0 / file.Length))));
                             for (var i = 0; i < toRemove; i++)
                             {
                                 File.Delete(heap[0]);
