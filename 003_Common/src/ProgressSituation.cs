@@ -406,6 +406,7 @@ namespace Common
         private void StartTimers()
         {
             // Each call creates new timers; the old ones are only stopped, not detached.
+            StopTimers();
             _speedTimer = new Timer(5 * 1000); //SPEED_COUNTER_TIMER_TIMEOUT
             _speedTimer.Elapsed += SpeedTimerProgress;
             _speedTimer.Start();
@@ -468,9 +469,9 @@ namespace Common
                 {
                     _progressQueue.Dequeue();
                 }
-                // Backup is halved once more since every byte is counted in two halves, upload and
-                // handling.
-                ProgressSpeed = _progressQueue.Sum() / (_progressQueue.Count * 5 * (Status == ServiceStatus.Backup ? 2 : 1));//SPEED_COUNTER_TIMER_TIMEOUT = 5
+                // Backup counts every byte in two halves, upload and handling, which together make
+                // the full length.
+                ProgressSpeed = _progressQueue.Sum() / (_progressQueue.Count * 5);//SPEED_COUNTER_TIMER_TIMEOUT = 5
             }
             catch (Exception exc)
             {
