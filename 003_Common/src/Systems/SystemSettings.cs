@@ -466,9 +466,9 @@ namespace Common.Systems
                     {
                         directory.Create();
                     }
-                    // Files are ordered by name as strings, not as versions, so with names like
-                    // 9.0.0.0.zip and 10.0.0.0.zip the name beginning with 9 sorts last.
-                    var fileInfo = directory.GetFiles().OrderBy(f => f.Name).LastOrDefault();
+                    // Files are ordered by the version in their names, so with names like
+                    // 9.0.0.0.zip and 10.0.0.0.zip the name beginning with 10 sorts last.
+                    var fileInfo = directory.GetFiles().OrderBy(f => ParseUpdateFileVersion(f)).ThenBy(f => f.Name).LastOrDefault();
                     if (fileInfo == null)
                         return Configuration.Values.AssemblyVersion;
                     else
@@ -486,6 +486,12 @@ namespace Common.Systems
                 }
                 
             }
+        }
+
+        private static Version ParseUpdateFileVersion(FileInfo f)
+        {
+            Version v;
+            return f.Name.Length > 4 && Version.TryParse(f.Name.Substring(0, f.Name.Length - 4), out v) ? v : null;
         }
 
         public long MaxBlockPacketSize = 4000000;
