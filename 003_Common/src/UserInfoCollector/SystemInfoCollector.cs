@@ -27,7 +27,7 @@ namespace Common.UserInfoCollector
             foreach (string drive in drives)
             {
                 DriveInfo nDriveInfo = new DriveInfo(drive);
-                if (nDriveInfo.DriveType == DriveType.Fixed)
+                if (nDriveInfo.DriveType == DriveType.Fixed && nDriveInfo.IsReady)
                 {
                     systemInfo.Drives.Add(nDriveInfo);
                     systemInfo.DiskCapacity += nDriveInfo.TotalSize;
