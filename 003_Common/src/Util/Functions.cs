@@ -377,7 +377,7 @@ namespace Common.Util
             {
                 return true;
             }
-            return cert.Subject == "CN=archive";
+            return error == System.Net.Security.SslPolicyErrors.RemoteCertificateNameMismatch && cert.Subject == "CN=archive";
         }
 
 
