@@ -85,9 +85,10 @@ namespace Common
                             return WindowsVersionType.WindowsServer2012;
                         if (value.Contains("Server 2008"))
                             return WindowsVersionType.WindowsServer2008;
+                        // A server name matching none of the listed releases stays a server
+                        // whose release is not listed.
+                        return WindowsVersionType.Unknown;
                     }
-                    // A server name matching none of the listed releases falls through to the
-                    // desktop checks as a non-server.
                     _isServer = false;
                     //else check the desktop versions
                     if (value.Contains("XP"))
