@@ -82,9 +82,11 @@ namespace DrariZo
             {
                 var dictionary = (ResourceDictionary)System.Windows.Application.LoadComponent(new Uri("/Common;component/" + stringsFile, UriKind.Relative));
 
-                // The dictionary is changed while it is enumerated; if that throws, the catch
-                // below logs it and the language stays unchanged.
-                foreach (DictionaryEntry value in dictionary)
+                // The entries are copied first, so the dictionary can be changed while they are
+                // walked.
+                var entries = new DictionaryEntry[dictionary.Count];
+                dictionary.CopyTo(entries, 0);
+                foreach (DictionaryEntry value in entries)
                 {
                     if (value.Value.ToString().Contains("%%BRAND%%") || value.Value.ToString().Contains("%%SOFTWARE%%"))
                     {
