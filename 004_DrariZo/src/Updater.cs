@@ -159,7 +159,7 @@ namespace DrariZo
                     }
                     else
                     {
-                        Directory.CreateDirectory(CurrentUserConfiguration.FileHandler.BackupFolder);
+                        Directory.CreateDirectory(Path.GetDirectoryName(CurrentUserConfiguration.FileHandler.BackupFolder.TrimEnd('\\', '/')));
                     }
 
                     Directory.Move(folderbackupname, CurrentUserConfiguration.FileHandler.BackupFolder);
