@@ -216,14 +216,15 @@ namespace DrariZo.UserControls
         }
 
         /// <summary>
-        /// Updates are throttled to at most one per second, and throttled calls are dropped rather
-        /// than queued. A null situation falls back to the current configuration value.
+        /// Updates other than Idle are throttled to at most one per second, and throttled calls are
+        /// dropped rather than queued. A null situation falls back to the current configuration value.
         /// </summary>
         private void UpdateProgress(ProgressSituation situation = null)
         {
             try
             {
-                if (DateTime.Now < _lastUpdate.AddSeconds(1))
+                if (DateTime.Now < _lastUpdate.AddSeconds(1) &&
+                    (situation ?? CurrentUserConfiguration.ProgressSituation)?.Status != ProgressSituation.ServiceStatus.Idle)
                 {
                     return;
                 }
