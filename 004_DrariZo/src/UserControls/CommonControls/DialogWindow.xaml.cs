@@ -17,6 +17,7 @@ namespace DrariZo.UserControls.CommonControls
         }
         public event EventHandler OkDialog;
         public event EventHandler CancelDialog;
+        private bool isModeless;
 
         /// <summary>
         /// When a handler is attached, DialogResult is left unset, so a modal ShowDialog returns
@@ -26,7 +27,7 @@ namespace DrariZo.UserControls.CommonControls
         {
             if (OkDialog != null)
                 OkDialog(sender, e);
-            else
+            else if (!isModeless)
                 DialogResult = true;
             this.Close();
         }
@@ -39,7 +40,7 @@ namespace DrariZo.UserControls.CommonControls
         {
             if (CancelDialog != null)
                 CancelDialog(sender, e);
-            else
+            else if (!isModeless)
                 DialogResult = false;
             this.Close();
         }
@@ -92,6 +93,7 @@ namespace DrariZo.UserControls.CommonControls
                 btnCancel.Visibility = Visibility.Collapsed;
             else
                 btnCancel.Content = cancelButonMessage;
+            isModeless = false;
             return base.ShowDialog();
         }
 
@@ -132,8 +134,9 @@ namespace DrariZo.UserControls.CommonControls
             else
                 btnCancel.Content = cancelButonMessage;
 
-            // Setting DialogResult on a window opened with Show throws, so callers of ShowMessage
-            // should attach OkDialog and CancelDialog.
+            // Setting DialogResult on a window opened with Show throws, so without handlers the
+            // buttons only close it.
+            isModeless = true;
             Show();
         }
 
