@@ -290,14 +290,14 @@ namespace DrariZo.UserControls.CommonControls
 
                     // clean the folders first. Remove them completely.
                     var folderSelect = _foldersSelected.Where(backupFolderTreeItem =>
-                        backupFolderTreeItem.Value.RemotePath.StartsWith(folder.RemotePath)).ToList();
+                        backupFolderTreeItem.Value.RemotePath.StartsWith(pathStart)).ToList();
 
                     foreach (var backupFolderTreeItem in folderSelect)
                         _foldersSelected.Remove(backupFolderTreeItem.Value.RemotePath);
 
 
                     // clean the files. Remove them completely.
-                    var filesSelect = _filesSelected.Where(backupFolderTreeItem => backupFolderTreeItem.Value.RemotePath.StartsWith(folder.RemotePath)).ToList();
+                    var filesSelect = _filesSelected.Where(backupFolderTreeItem => backupFolderTreeItem.Value.RemotePath.StartsWith(pathStart)).ToList();
 
                     foreach (var backupFolderTreeItem in filesSelect)
                         _filesSelected.Remove(backupFolderTreeItem.Value.RemotePath);
