@@ -94,18 +94,19 @@ namespace DrariZo.UserControls.CommonControls
 
                     List<double> newPoints = new List<double>();
                     double subvalue = 0;
-                    // n resets to -1 and then increments to 0, so each group takes _multiplier
-                    // values and the next index is skipped while the group is emitted.
+                    // n resets to -1 and then increments to 0, so each pair of stored points is
+                    // averaged into one point.
                     for (int i = 0, n = 0; i < Points.Count; i++, n++)
                     {
-                        if (n < _multiplier)
+                        if (n < 1)
                         {
                             subvalue += Points[i];
                         }
                         else
                         {
                             n = -1;
-                            subvalue /= _multiplier;
+                            subvalue += Points[i];
+                            subvalue /= 2;
                             newPoints.Add(subvalue);
                             subvalue = 0;
                         }
