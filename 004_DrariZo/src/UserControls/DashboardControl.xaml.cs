@@ -77,7 +77,7 @@ namespace DrariZo.UserControls
                 _dispatcher.Invoke(DrawNewInfografic);
 
                 // Turn off busy indicator if it wasn't already.
-                BusyIndicatorHolder.BusyIndicator.IsBusy = false;
+                _dispatcher.Invoke(new Action(() => { BusyIndicatorHolder.BusyIndicator.IsBusy = false; }));
             });
         }
 
@@ -104,7 +104,8 @@ namespace DrariZo.UserControls
         {
             // Reformats the stored total at once so the unit text follows the new language before
             // the refetch triggered below completes.
-            if (_statistic != null)
+            if (_statistic != null &&
+                _statistic.Statistic.Any(x => x.name == ServerResponseFileTypes.BackupUsage.ToString()))
                 SetStorageUsed(
                     Functions.FormatSize2(
                         _statistic.Statistic.FirstOrDefault(
@@ -411,7 +412,10 @@ namespace DrariZo.UserControls
                         var angle = ((double)item.Value / 2) / sumOfdata;
 
                         if (angle < 0.003)
+                        {
+                            total += 4 * Math.PI * angle;
                             continue;
+                        }
 
                         angle = 2 * Math.PI * angle;
                         total += angle;
@@ -426,12 +430,15 @@ namespace DrariZo.UserControls
                             Bottom = 0
                         };
 
-                        // Skips a label that would fall within 25 px of the last placed one. The
-                        // half-angle has already been added, so later labels stay on their own
+                        // Skips a label that would fall within 25 px of the last placed one. Both
+                        // half-angles are added, so later labels stay on their own
                         // slices.
                         if (Math.Abs(offsetLable.Left - previousElement.Left) < 25 &&
                             Math.Abs(offsetLable.Top - previousElement.Top) < 25)
+                        {
+                            total += angle;
                             continue;
+                        }
 
                         if (i == 0)
                         {
@@ -442,7 +449,10 @@ namespace DrariZo.UserControls
                         // round.
                         if (i == points.Count - 1 && Math.Abs(offsetLable.Left - firstElement.Left) < 25 &&
                             Math.Abs(offsetLable.Top - firstElement.Top) < 25)
+                        {
+                            total += angle;
                             continue;
+                        }
 
                         previousElement = offsetLable;
 
@@ -501,6 +511,8 @@ namespace DrariZo.UserControls
         private void PieSerieOnSelectionChanged(object sender, SelectionChangedEventArgs selectionChangedEventArgs)
         {
             // Only the first newly selected slice is used.
+            if (selectionChangedEventArgs.AddedItems.Count == 0)
+                return;
             var item = (ChartValues)selectionChangedEventArgs.AddedItems[0];
 
             OpenTopFiles?.Invoke(item.Key);
