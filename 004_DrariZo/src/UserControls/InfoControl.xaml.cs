@@ -39,8 +39,15 @@ namespace DrariZo.UserControls
         {
             if (Configuration.CurrentUserConfiguration.PersonalSettings.OrganisationEmail != "")
             {
-                Process.Start(new ProcessStartInfo(((Hyperlink)sender).NavigateUri.ToString()));
-                e.Handled = true;
+                try
+                {
+                    Process.Start(new ProcessStartInfo(((Hyperlink)sender).NavigateUri.ToString()));
+                    e.Handled = true;
+                }
+                catch (Exception exception)
+                {
+                    LogWriter.LogEntry("Error:Could not open email link, exception: " + exception, LogDetailLevel.Minimal);
+                }
             }
         }
 
