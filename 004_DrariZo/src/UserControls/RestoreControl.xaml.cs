@@ -7,6 +7,7 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using System.Windows.Threading;
 using Common;
 using DrariZo.UserControls.CommonControls;
 using Backup;
@@ -198,7 +199,7 @@ namespace DrariZo.UserControls
 				// The worker is copied into a local because the finally block clears the field. A
 				// newer run may also replace the field while this one is still polling for
 				// cancellation.
-				BackgroundWorker worker = _calculatingWorker;
+				BackgroundWorker worker = (BackgroundWorker)sender;
 				base.Dispatcher.BeginInvoke((Action)delegate
 				{
 					SetRestoreFileSizeLoading(loading: true);
@@ -211,7 +212,7 @@ namespace DrariZo.UserControls
 				SelectedFilesCount = 0;
 				dictLength = new Dictionary<int, PathClass>();
 				// Folders are sorted by path so that a parent comes before its subfolders. Once a
-				// folder is processed, every remaining folder whose path starts with it is
+				// folder is processed, every remaining folder at or below its path is
 				// dropped, so nested selections are not counted twice.
 				List<BackupFolderTreeItem> sortedSelectedFolders = SelectedFolders.Values.OrderBy((BackupFolderTreeItem s) => s.Path).ToList();
 				while (sortedSelectedFolders.Count != 0)
@@ -223,8 +224,8 @@ namespace DrariZo.UserControls
 						_fileSizesByDrive.Add(root, 0L);
 					}
 					Communication.CommunicationManager.GetFilesToRestore(folder);
-					_fileSizesByDrive[root] = GetFilesSizeInFolder(folder, worker);
-					sortedSelectedFolders = sortedSelectedFolders.Where((BackupFolderTreeItem f) => !f.Path.StartsWith(folder.Path)).ToList();
+					_fileSizesByDrive[root] += GetFilesSizeInFolder(folder, worker);
+					sortedSelectedFolders = sortedSelectedFolders.Where((BackupFolderTreeItem f) => !(f.Path == folder.Path || f.Path.StartsWith(folder.Path.TrimEnd('\\') + "\\"))).ToList();
 					if (worker.CancellationPending)
 					{
 						return;
@@ -268,7 +269,7 @@ namespace DrariZo.UserControls
 					{
 						foreach (KeyValuePair<string, BackupFolderTreeItem> item in SelectedFolders.Where((KeyValuePair<string, BackupFolderTreeItem> backupFolderTreeItem) => backupFolderTreeItem.Value.Files.Count > 0))
 						{
-							foreach (BackupFile file2 in item.Value.Files.Where((BackupFile f) => !Exceptions.Contains(f.RemotePath)))
+							foreach (BackupFile file2 in item.Value.Files.Where((BackupFile f) => Exceptions == null || !Exceptions.Contains(f.RemotePath)))
 							{
 								MaxPathLength = Math.Max(file2.Path.Length, MaxPathLength);
 								BackupFile fileTmp = file2;
@@ -304,7 +305,7 @@ namespace DrariZo.UserControls
 			}
 			finally
 			{
-				_calculatingWorker = null;
+				Interlocked.CompareExchange(ref _calculatingWorker, null, (BackgroundWorker)sender);
 			}
 		}
 
@@ -425,7 +426,7 @@ namespace DrariZo.UserControls
 				// warning aborts the restore.
 				if (string.IsNullOrEmpty(SelectedRestorePath))
 				{
-					if (_fileSizesByDrive.Any((KeyValuePair<string, long> dr) => dr.Value > new DriveInfo(dr.Key).TotalFreeSpace) && new DialogWindow().ShowDialog(DictionaryHelper.TryGetDictionaryLine("RestoreNotFreeSpace"), CommonEvents.DialogType.Warning, showDontAskMe: false, DictionaryHelper.TryGetDictionaryLine("GeneralOk"), DictionaryHelper.TryGetDictionaryLine("GeneralCancel")) == false)
+					if (_fileSizesByDrive.Any((KeyValuePair<string, long> dr) => dr.Value > GetDriveFreeSpace(dr.Key)) && new DialogWindow().ShowDialog(DictionaryHelper.TryGetDictionaryLine("RestoreNotFreeSpace"), CommonEvents.DialogType.Warning, showDontAskMe: false, DictionaryHelper.TryGetDictionaryLine("GeneralOk"), DictionaryHelper.TryGetDictionaryLine("GeneralCancel")) == false)
 					{
 						return;
 					}
@@ -477,6 +478,7 @@ namespace DrariZo.UserControls
 					_calculatingWorker.CancelAsync();
 					while (_calculatingWorker != null && _calculatingWorker.IsBusy)
 					{
+						base.Dispatcher.Invoke(DispatcherPriority.Background, new Action(delegate { }));
 						Thread.Sleep(100);
 					}
 				}
@@ -535,6 +537,18 @@ namespace DrariZo.UserControls
 				}
 			}
 			return true;
+		}
+
+		private static long GetDriveFreeSpace(string root)
+		{
+			try
+			{
+				return new DriveInfo(root).TotalFreeSpace;
+			}
+			catch (IOException)
+			{
+				return long.MaxValue;
+			}
 		}
 
 		private void Reset()
