@@ -138,7 +138,7 @@ namespace DrariZo.UserControls
             SetDevice();
             SetItemInTiming();
             LoadBandwith();
-            cbSelectTiming.SelectedItem = cbSelectTiming.ItemsSource;
+            cbSelectTiming.SelectedItem = ((List<ComboBoxItem>)cbSelectTiming.ItemsSource).FirstOrDefault(x => x.IsSelected);
             LoadProxy();
 
             cbShowAlerts.IsChecked = Configuration.CurrentUserConfiguration.PersonalSettings.ShowAlerts;
@@ -191,6 +191,7 @@ namespace DrariZo.UserControls
             // The hours are formatted in the system culture, and then the thread culture is put
             // back to the user's culture.
             System.Threading.Thread.CurrentThread.CurrentCulture = Configuration.SystemCulture;
+            cbTime.SelectionChanged -= cbTime_SelectionChanged;
             cbTime.ItemsSource = dates.Select(x => x.ToShortTimeString());
             System.Threading.Thread.CurrentThread.CurrentCulture = Configuration.CurrentUserConfiguration.PersonalSettings.UserCulture;
 
@@ -233,6 +234,7 @@ namespace DrariZo.UserControls
             }
             else
                 cbTime.SelectedIndex = 0;
+            cbTime.SelectionChanged += cbTime_SelectionChanged;
 
             // The handler is detached while the list is replaced, so filling it does not save the
             // timing type again. This method is also called after a language change, when
