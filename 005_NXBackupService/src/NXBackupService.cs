@@ -51,6 +51,7 @@ namespace NXBackupService
                 EventLog.WriteEntry("NXService", "Exception at starting " + exception.Message, EventLogEntryType.Error);
 
                 LogWriter.LogEntry("Error: Exception in NxBackupService OnStart: " + exception);
+                throw;
             }
         }
 
