@@ -34,6 +34,11 @@ namespace NXBackupService
 
         private static void HostOnFaulted(object sender, EventArgs eventArgs)
         {
+            _host.Faulted -= HostOnFaulted;
+            _host.Abort();
+            _host = new ServiceHost(typeof(ServiceContract), new Uri(ServiceContract.Host));
+            _host.Faulted += HostOnFaulted;
+            _host.AddServiceEndpoint(typeof(IServiceContract), ServiceContract.CreateBinding(), ServiceContract.PipeName);
             _host.Open();
         }
 
