@@ -189,7 +189,7 @@ namespace CalreLix
             {
                 FileInfo fInfo = new FileInfo(lockFile);
                 FileSecurity fSecurity = fInfo.GetAccessControl();
-                fSecurity.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), FileSystemRights.FullControl, InheritanceFlags.None, PropagationFlags.InheritOnly, AccessControlType.Allow));
+                fSecurity.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), FileSystemRights.FullControl, InheritanceFlags.None, PropagationFlags.None, AccessControlType.Allow));
                 fInfo.SetAccessControl(fSecurity);
             }
             catch (PlatformNotSupportedException ex)
