@@ -93,9 +93,9 @@ namespace Tests
         /// What RestoreManager.ManagerProcess does once the licence check has passed; the files
         /// come back under the target folder by their whole original path.
         /// </summary>
-        private string Restore(DateTime date, List<FilesStat> failedFiles = null)
+        private string Restore(DateTime date, List<FilesStat> failedFiles = null, string target = null)
         {
-            var target = Path.Combine(Path.GetTempPath(), "restore-" + Guid.NewGuid().ToString("N"));
+            target = target ?? Path.Combine(Path.GetTempPath(), "restore-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(target);
             var worker = new RestoreWorker(CommunicationManager.Server, Configuration.CurrentUserConfiguration) { FailedFiles = failedFiles ?? new List<FilesStat>() };
             worker.Restore(new RestoreSelections
@@ -151,6 +151,9 @@ namespace Tests
         [Fact]
         public void ARestoreBringsBackTheSameBytesAndTimes()
         {
+            // A restore into a folder whose selection finds no files ends.
+            Assert.True(System.Threading.Tasks.Task.Run(() => new FileListToRestore().TryToShortTheRestorePath()).Wait(TimeSpan.FromMinutes(1)), "the restore did not end");
+
             Select(_source);
             RunBackup();
 
@@ -160,6 +163,12 @@ namespace Tests
                 Assert.Equal(File.ReadAllBytes(Path.Combine(_source, file)), File.ReadAllBytes(Path.Combine(restored, file)));
                 Assert.Equal(Seconds(File.GetLastWriteTime(Path.Combine(_source, file))), File.GetLastWriteTime(Path.Combine(restored, file)));
             }
+
+            // A longer temp file left by a paused restore is cut to the file's length.
+            var target = Path.Combine(Path.GetTempPath(), "restore-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(target + _source);
+            File.WriteAllBytes(Path.Combine(target + _source, "big.bin.nxtemp"), _big.Concat(new byte[1000]).ToArray());
+            Assert.Equal(_big, File.ReadAllBytes(Path.Combine(Restore(DateTime.Now, target: target), "big.bin")));
         }
 
         [Fact]
@@ -190,6 +199,17 @@ namespace Tests
             Assert.Equal("small file", File.ReadAllText(Path.Combine(older, "small.txt")));
             var newest = Restore(DateTime.Now);
             Assert.Equal(changed, File.ReadAllBytes(Path.Combine(newest, "big.bin")));
+
+            // A file that changes again while it is on backup is queued for the next session.
+            var changes = new ChangesToBackup();
+            var path = Path.Combine(_source, "big.bin");
+            changes.StartSession();
+            changes.AddFileToBackup(new ChangedFile { Path = path, Length = 1 });
+            var onBackup = changes.GetNext();
+            changes.StartSession();
+            changes.AddFileToBackup(new ChangedFile { Path = path, Length = 2 });
+            changes.Remove(onBackup);
+            Assert.Equal(2, changes.GetNext()?.Length);
         }
 
         [Fact]
