@@ -246,7 +246,7 @@ namespace Communication
                         LogWriter.LogEntry("Data length over 5MB " + deviceByteCount.Length + ", sending it in multiple transmissions... Timeout set to:" + timeOut.ToString(), LogDetailLevel.Detail);
                         // This is a ceiling division. Example: 12,000,000 bytes gives (12,000,000
                         // + 4,999,999) / 5,000,000 = 3 parts.
-                        multipartCount = (int)((deviceByteCount.Length + 5000000 - 1) / 5000000);
+                        multipartCount = (deviceByteCount.Length + 5000000 - 1) / 5000000;
 
                         //split rows separately since we do not want to split row in the middle or there can be unpredictable consequences.
                         dataPartAtOnce = data.Split(new[] { "&" }, StringSplitOptions.RemoveEmptyEntries);

@@ -319,7 +319,7 @@ namespace DrariZo
                 var userSettingsNode = userSettingsXmlDoc.SelectSingleNode("UserSettings");
                 if (userSettingsNode != null)
                 {
-                    var generalNode = (XmlElement) userSettingsNode["General"];
+                    var generalNode = userSettingsNode["General"];
                     foreach (var propKey in properties.Keys.ToList())
                     {
                         string propVal = properties[propKey];

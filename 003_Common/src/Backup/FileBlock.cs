@@ -167,8 +167,7 @@ namespace Common.Backup
             if (!(obj is FileBlock fb))
                 return false;
 
-            var fp = fb as FileBlock;
-            return Length == fp.Length && SmallChecksum.Equals(fp.SmallChecksum) && Checksum.Equals(fp.Checksum);
+            return Length == fb.Length && SmallChecksum.Equals(fb.SmallChecksum) && Checksum.Equals(fb.Checksum);
         }
 
         private static int GetBlockSize(long length)

@@ -1623,7 +1623,7 @@ namespace Common.FileOperations
                 exc = (JArray)exclusion["includefilepaths"];
                 if (exc != null)
                 {
-                    List<string> newIncludedFilePaths = new List<string>(((JContainer)exc).Count);
+                    List<string> newIncludedFilePaths = new List<string>(exc.Count);
                     newIncludedFilePaths.AddRange(exc.Cast<JValue>()
                                 .Select(jValue => ((string)jValue.Value).Replace('/', '\\')));
                     // Paths to files that do not exist on this machine are removed before the

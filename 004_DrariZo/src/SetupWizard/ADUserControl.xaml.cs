@@ -20,20 +20,20 @@ namespace DrariZo.SetupWizard
         {
             if (Communication.CommunicationManager.RegisterAdUser())
             {
-                Dispatcher.BeginInvoke((System.Action)(() =>
+                Dispatcher.BeginInvoke(() =>
                 {
                     tbMessage.Text = "Registration is done";
                     // Raised with null arguments, and without a null check, so a handler must be
                     // attached before registration finishes.
                     btnNextClick(null, null);
-                }));
+                });
             }
             else
             {
-                Dispatcher.BeginInvoke((System.Action)(() =>
+                Dispatcher.BeginInvoke(() =>
                 {
                     tbMessage.Text = "Registration is failed";
-                }));
+                });
             }
         }
     }

@@ -463,7 +463,7 @@ namespace DrariZo.UserControls
 
                 // A zero ProgressTotal gives Infinity or NaN, not an exception. Infinity is capped
                 // at 1 below, while NaN falls through to the width calculation.
-                double percentage = ((double)(situation.ProgressValue) / (double)(situation.ProgressTotal));
+                double percentage = ((double)(situation.ProgressValue) / situation.ProgressTotal);
 
                 // we might be moving file, then its retrieved size can be bigger than tota file size
                 if (percentage > 1)

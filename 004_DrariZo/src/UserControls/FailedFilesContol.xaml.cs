@@ -99,14 +99,14 @@ namespace DrariZo.UserControls
 			{
 				// Reads the stored backup error list; its count is shown in the title before the
 				// rows are built.
-				List<ChangedFile> errorList = SQLiteHelper.GetErrorList(true, (Common.Systems.UserSettings)null, (Common.Systems.AccountSettings)null);
+				List<ChangedFile> errorList = SQLiteHelper.GetErrorList(true, null, null);
 				this.tbMainTitle.Text = DictionaryHelper.TryGetDictionaryLine("FailedFilesTitle") + ": " + errorList.Count.ToString();
 				this.dgtcDontBackup.Visibility = Visibility.Visible;
 				this.dgtcPath.Visibility = Visibility.Visible;
-				List<FilesStat> list = errorList.Select<ChangedFile, FilesStat>((Func<ChangedFile, FilesStat>)(x => new FilesStat(x.Path, x.Length)
+				List<FilesStat> list = errorList.Select<ChangedFile, FilesStat>(x => new FilesStat(x.Path, x.Length)
 				{
 					Error = x.Error
-				})).ToList<FilesStat>();
+				}).ToList<FilesStat>();
 				this._files = new List<FilesStat>();
 				this.CreateViewModel(list);
 				this.dgFiles.ItemsSource = this._files;
@@ -121,7 +121,7 @@ namespace DrariZo.UserControls
 		{
 			if (CloseButtonClick == null)
 				return;
-			this.CloseButtonClick(sender, (EventArgs)e);
+			this.CloseButtonClick(sender, e);
 		}
 
 		private void BtnOk_OnClick(object sender, RoutedEventArgs e)
@@ -130,21 +130,21 @@ namespace DrariZo.UserControls
 			{
 				DetectedFiles detectedFiles = new DetectedFiles(Configuration.CurrentUserConfiguration);
 				// With nothing selected the delete is skipped and the panel still closes.
-				if (this._files.Any<FilesStat>((Func<FilesStat, bool>)(x => x.IsSelect)))
+				if (this._files.Any<FilesStat>(x => x.IsSelect))
 				{
 					// Selected rows are passed to the delete by Name, not by full Path, so rows
 					// that share a file name are not told apart here.
-					foreach (string fileName in this._files.Where<FilesStat>((Func<FilesStat, bool>)(x => x.IsSelect)).Select<FilesStat, string>((Func<FilesStat, string>)(x => x.Name)))
+					foreach (string fileName in this._files.Where<FilesStat>(x => x.IsSelect).Select<FilesStat, string>(x => x.Name))
 						detectedFiles.DeleteRecordsFromBackupCsv(fileName, false);
 				}
 				// Invoked without a null check, so with no subscriber this throws and lands in the
 				// catch, which throws again.
-				this.CloseButtonClick((object)this, (EventArgs)e);
+				this.CloseButtonClick(this, e);
 			}
 			catch (Exception ex)
 			{
 				LogWriter.LogEntry("Error: Delete process is interrupted:" + ex, LogDetailLevel.Error);
-				this.CloseButtonClick((object)this, (EventArgs)e);
+				this.CloseButtonClick(this, e);
 			}
 		}
 
@@ -155,11 +155,11 @@ namespace DrariZo.UserControls
 				// Select mutates the same FilesStat objects, so ToList only builds a new list
 				// around them; ItemsSource is reassigned so the grid reads the new IsSelect
 				// values, since the row binding is OneWay.
-				this._files = this._files.Select<FilesStat, FilesStat>((Func<FilesStat, FilesStat>)(x =>
+				this._files = this._files.Select<FilesStat, FilesStat>(x =>
 				{
 					x.IsSelect = true;
 					return x;
-				})).ToList<FilesStat>();
+				}).ToList<FilesStat>();
 				this.dgFiles.ItemsSource = this._files;
 			}
 			catch (Exception ex)
@@ -172,11 +172,11 @@ namespace DrariZo.UserControls
 		{
 			try
 			{
-				this._files = this._files.Select<FilesStat, FilesStat>((Func<FilesStat, FilesStat>)(x =>
+				this._files = this._files.Select<FilesStat, FilesStat>(x =>
 				{
 					x.IsSelect = false;
 					return x;
-				})).ToList<FilesStat>();
+				}).ToList<FilesStat>();
 				this.dgFiles.ItemsSource = this._files;
 			}
 			catch (Exception ex)
@@ -193,7 +193,7 @@ namespace DrariZo.UserControls
 				// Rows are matched by Path from the checkbox Tag, so with duplicate paths only the
 				// first row is updated; a missing path makes filesStat null and the next step
 				// throws into the log.
-				FilesStat filesStat = this._files.FirstOrDefault<FilesStat>((Func<FilesStat, bool>)(x => x.Path == str));
+				FilesStat filesStat = this._files.FirstOrDefault<FilesStat>(x => x.Path == str);
 				int index = this._files.IndexOf(filesStat);
 				filesStat.IsSelect = false;
 				this._files[index] = filesStat;
@@ -209,7 +209,7 @@ namespace DrariZo.UserControls
 			try
 			{
 				string str = (string)((CheckBox)sender).Tag;
-				FilesStat filesStat = this._files.FirstOrDefault<FilesStat>((Func<FilesStat, bool>)(x => x.Path == str));
+				FilesStat filesStat = this._files.FirstOrDefault<FilesStat>(x => x.Path == str);
 				int index = this._files.IndexOf(filesStat);
 				filesStat.IsSelect = true;
 				this._files[index] = filesStat;

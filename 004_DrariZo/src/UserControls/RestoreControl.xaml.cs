@@ -293,7 +293,7 @@ namespace DrariZo.UserControls
 						FileToRestoreSelected(null);
 					});
 				}
-				base.Dispatcher.BeginInvoke((Action)SetRestoreFileSize);
+				base.Dispatcher.BeginInvoke(SetRestoreFileSize);
 			}
 			catch (Exception ex)
 			{
@@ -356,7 +356,7 @@ namespace DrariZo.UserControls
 				}
 				// Pushes the running total to the UI after each folder's files, so the label grows
 				// during a long calculation.
-				base.Dispatcher.BeginInvoke((Action)SetRestoreFileSize);
+				base.Dispatcher.BeginInvoke(SetRestoreFileSize);
 				foreach (BackupFolder subfolder in restoreSelections.ApplyFoldersFilter(parent.Children))
 				{
 					if (e.CancellationPending)

@@ -1292,7 +1292,7 @@ namespace DrariZo.UserControls.CommonControls
         {
             LoadingBarTurnOn();
 
-            var folder = ((CheckBox)sender).Tag.ToString().ToLower() as String;
+            var folder = ((CheckBox)sender).Tag.ToString().ToLower();
 
             if (string.Equals(folder, DictionaryHelper.TryGetDictionaryLine("FolderDesktop"), StringComparison.OrdinalIgnoreCase))
             {
