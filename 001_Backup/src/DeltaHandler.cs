@@ -1779,8 +1779,8 @@ namespace Backup
                 int n = 0;
                 while (n < notPushedBlocks.Count)
                 {
-                    var fileBlocks = notPushedBlocks.Skip(n).Take(10).ToList();
-                    n += 10;
+                    var fileBlocks = notPushedBlocks.Skip(n).Take(Constants.BlocksInCheck).ToList();
+                    n += Constants.BlocksInCheck;
                     var checkBlocks = Server.HasServerFileBlocks(fileBlocks);
                     if (checkBlocks == null)
                     {
@@ -2069,7 +2069,7 @@ namespace Backup
                     }
                     return true;
                 }
-                else if (_blockSizesToSend + safeBlock.FullLength > Configuration.Values.BlockPacketSize || _blocksToSend.Count >= 10)
+                else if (_blockSizesToSend + safeBlock.FullLength > Configuration.Values.BlockPacketSize || _blocksToSend.Count >= Constants.BlocksInUpload)
                 {
                     if (!Server.UploadDataBlockList(_blocksToSend))
                     {

@@ -30,9 +30,8 @@ namespace Communication
                     return;
                 }
 
-                // AddDays(0) leaves the date unchanged, so this compares the stored collect date
-                // with now.
-                if (_settings.LastCollectDate.AddDays(0) > DateTime.Now)
+                // With a CollectPeriod of 0 this compares the stored collect date with now.
+                if (_settings.LastCollectDate.AddDays(SystemInfoSettings.CollectPeriod) > DateTime.Now)
                 {
                     LogWriter.LogEntry("Sending user info. There is not time to sending User info.", LogDetailLevel.Minimal);
                     return;

@@ -16,7 +16,7 @@ namespace Common.Static
                 {
                     // Armed before the equality check, so every true assignment starts a new
                     // one-shot 20-second countdown; period 0 means it never repeats.
-                    timerLoading = new Timer(LoadingTooLong, null, 20000, 0);
+                    timerLoading = new Timer(LoadingTooLong, null, Constants.LoadingMaxDuration, 0);
                 }
                 else if (timerLoading != null)
                 {

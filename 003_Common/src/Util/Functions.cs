@@ -20,12 +20,12 @@ namespace Common.Util
             string result;
             float sizeInKByte;
 
-            if (size >= 1073741824)
+            if (size >= Constants.GB)
             {
                 sizeInKByte = (float)size / 1024 / 1024 / 1024;
                 result = string.Format(DictionaryHelper.TryGetDictionaryLine("SizeStringGiga"), sizeInKByte);
             }
-            else if (size >= 1048576)
+            else if (size >= Constants.MB)
             {
                 sizeInKByte = (float)size / 1024 / 1024;
                 result = string.Format(DictionaryHelper.TryGetDictionaryLine("SizeStringMega"), sizeInKByte);
@@ -47,7 +47,7 @@ namespace Common.Util
             string result;
             float sizeInMByte;
 
-            if (size >= 1024 * 1024 * 1024)
+            if (size >= Constants.GB)
             {
                 sizeInMByte = (float)size / 1024 / 1024 / 1024;
                 result = string.Format(DictionaryHelper.TryGetDictionaryLine("SizeStringGiga2"), sizeInMByte);

@@ -49,14 +49,14 @@ namespace DrariZo.UserControls.BackupControls
 
             // Below 1 GiB the size is shown in MB, otherwise in GB, and integer division
             // truncates. For example, 524288000 shows as 500 MB, and 1.5 GiB shows as 1 GB.
-            if (Size < 1024 * 1024 * 1024)
+            if (Size < Constants.GB)
             {
-                SizeDisplay = Size / (1024 * 1024);
+                SizeDisplay = Size / Constants.MB;
                 SizeCoefficient = "MB";
             }
             else
             {
-                SizeDisplay = Size / (1024 * 1024 * 1024);
+                SizeDisplay = Size / Constants.GB;
                 SizeCoefficient = "GB";
             }
         }
@@ -66,13 +66,13 @@ namespace DrariZo.UserControls.BackupControls
             SizeDisplay = Convert.ToInt32(size);
             if (cbSizeCoefficient.SelectedIndex==0)
             {
-                Size = SizeDisplay * 1024 * 1024;
+                Size = SizeDisplay * Constants.MB;
             }
             else
             {
                 // SizeDisplay is long, so the product is computed in long. For example, 5 GB gives
                 // 5368709120 bytes.
-                Size = SizeDisplay * 1024 * 1024 * 1024;
+                Size = SizeDisplay * Constants.GB;
             }
         }
 
@@ -80,12 +80,12 @@ namespace DrariZo.UserControls.BackupControls
         {
             if (cbSizeCoefficient.SelectedIndex==0)
             {
-                Size = SizeDisplay * 1024 * 1024;
+                Size = SizeDisplay * Constants.MB;
                 SizeCoefficient = "MB";
             }
             if (cbSizeCoefficient.SelectedIndex==1)
             {
-                Size = SizeDisplay * 1024 * 1024 * 1024;
+                Size = SizeDisplay * Constants.GB;
                 SizeCoefficient = "GB";
             }
         }
@@ -135,14 +135,14 @@ namespace DrariZo.UserControls.BackupControls
             Size = cbLimit.IsChecked == true ? (Common.Systems.Configuration.CurrentUserConfiguration.Extensions.MaxSize > 0 ? Common.Systems.Configuration.CurrentUserConfiguration.Extensions.MaxSize : 5368709120) : -1;
             if (Size > 0)
             {
-                if (Size < 1024 * 1024 * 1024)
+                if (Size < Constants.GB)
                 {
-                    SizeDisplay = Size / (1024 * 1024);
+                    SizeDisplay = Size / Constants.MB;
                     SizeCoefficient = "MB";
                 }
                 else
                 {
-                    SizeDisplay = Size / (1024 * 1024 * 1024);
+                    SizeDisplay = Size / Constants.GB;
                     SizeCoefficient = "GB";
                 }
                 // The display value is cast to int for the numeric control.
