@@ -11,13 +11,13 @@ using Xunit;
 
 namespace Tests
 {
-    public class CommonPart2Tests
+    public class CommonTests
     {
         static readonly byte[] Data = Encoding.UTF8.GetBytes(string.Concat(Enumerable.Repeat("1|C:\\Docs\\report.docx|5000\n", 400)));
 
         static string NewFolder()
         {
-            var folder = Path.Combine(Path.GetTempPath(), "common2-" + Guid.NewGuid().ToString("N"));
+            var folder = Path.Combine(Path.GetTempPath(), "common-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             return folder;
         }
