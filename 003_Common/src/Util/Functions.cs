@@ -369,7 +369,7 @@ namespace Common.Util
             finally { aes = null; }
         }
 
-        public static bool CustomXertificateValidation(object sender, System.Security.Cryptography.X509Certificates.X509Certificate cert,
+        public static bool CustomCertificateValidation(object sender, System.Security.Cryptography.X509Certificates.X509Certificate cert,
         System.Security.Cryptography.X509Certificates.X509Chain chain, System.Net.Security.SslPolicyErrors error)
         {
             // If the certificate is a valid, signed certificate, return true.
