@@ -169,6 +169,16 @@ namespace Tests
             Directory.CreateDirectory(target + _source);
             File.WriteAllBytes(Path.Combine(target + _source, "big.bin.nxtemp"), _big.Concat(new byte[1000]).ToArray());
             Assert.Equal(_big, File.ReadAllBytes(Path.Combine(Restore(DateTime.Now, target: target), "big.bin")));
+
+            // A single file restored with no restore path goes back to its own place.
+            File.Delete(Path.Combine(_source, "small.txt"));
+            new RestoreWorker(CommunicationManager.Server, Configuration.CurrentUserConfiguration) { FailedFiles = new List<FilesStat>() }.Restore(new RestoreSelections
+            {
+                SelectedFolders = new List<BackupFolder>(),
+                SelectedFiles = ServerFiles().Where(f => f.Name == "small.txt").ToList(),
+                Date = DateTime.Now
+            });
+            Assert.Equal("small file", File.ReadAllText(Path.Combine(_source, "small.txt")));
         }
 
         [Fact]
@@ -199,6 +209,13 @@ namespace Tests
             Assert.Equal("small file", File.ReadAllText(Path.Combine(older, "small.txt")));
             var newest = Restore(DateTime.Now);
             Assert.Equal(changed, File.ReadAllBytes(Path.Combine(newest, "big.bin")));
+
+            // A folder queued for backup that is gone locally while the server still holds it is
+            // marked deleted there.
+            Directory.Delete(Path.Combine(_source, "sub"), true);
+            new DetectedFiles(ServiceUser).AddFolder(Path.Combine(_source, "sub"));
+            RunBackup();
+            Assert.True(ServerFiles().Single(f => f.Name == "inner.txt").ToDelete);
 
             // A file that changes again while it is on backup is queued for the next session.
             var changes = new ChangesToBackup();
@@ -231,10 +248,34 @@ namespace Tests
             Assert.Equal(new[] { "big.bin", "empty.dat", "small.txt" }, files.Select(f => f.Name).OrderBy(n => n));
             using (var log = new StreamReader(new FileStream(ServiceUser.FileHandler.GetLogFileName(true), FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
             {
-                Assert.Contains("ScanDirectory failed: Could not find a part of the path '" + missingFolder + "'", log.ReadToEnd());
+                Assert.DoesNotContain("Could not find a part of the path '" + missingFolder + "'", log.ReadToEnd());
             }
             var error = SQLiteHelper.GetErrorList(false, ServiceUser.PersonalSettings, ServiceUser.PersonalAccountSettings).Single(e => e.Path == locked);
             Assert.Equal("Cannot access file", error.Error);
+        }
+
+        [Fact]
+        public void ARestoreLeftOnDiskGoesOnOnceTheServerIsBack()
+        {
+            Select(_source);
+            RunBackup();
+            var target = Path.Combine(Path.GetTempPath(), "restore-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(target);
+            // The list a paused restore leaves, which the client resumes with no selection.
+            File.WriteAllText(Configuration.CurrentUserConfiguration.FileHandler.RestoreListFileName, string.Format("{0}|{1}|-1|{2}|{3}\\big.bin|False|\n",
+                ServiceUser.PersonalAccountSettings.DeviceId, ServerFiles().Single(f => f.Name == "big.bin").Path, _big.Length, target));
+            _server.Stop();
+            var worker = new RestoreWorker(CommunicationManager.Server, Configuration.CurrentUserConfiguration) { FailedFiles = new List<FilesStat>() };
+            var restore = System.Threading.Tasks.Task.Run(() => worker.Restore(null));
+            Thread.Sleep(3000);
+            _server.Start();
+            Assert.True(CommunicationManager.Server.Ping());
+            if (!restore.Wait(TimeSpan.FromMinutes(1)))
+            {
+                worker.Cancel = true;
+                Assert.Fail("the restore did not go on");
+            }
+            Assert.Equal(_big, File.ReadAllBytes(Path.Combine(target, "big.bin")));
         }
 
         [Fact]

@@ -64,6 +64,23 @@ namespace Tests
                     Assert.True(server.DownloadDataBlock(b.Block.Checksum, b.Block.Length.ToString(), stream, out bool zipped));
                     Assert.Equal(b.Sent.Body, stream.ToArray());
                 }
+
+                // Uploads keep to the bandwidth limit: 200,000 bytes at 100,000 bytes a second.
+                var limit = Configuration.System.BandwithUpload;
+                Configuration.System.BandwithUpload = 100000;
+                try
+                {
+                    var watch = System.Diagnostics.Stopwatch.StartNew();
+                    for (int i = 0; i < 10; i++)
+                    {
+                        Assert.True(server.UploadDataBlockList(new[] { new FileBlockToSend { Name = "a" + i, Length = 20000, Body = new byte[20000] } }.ToList()));
+                    }
+                    Assert.InRange(watch.Elapsed.TotalSeconds, 1.2, 3);
+                }
+                finally
+                {
+                    Configuration.System.BandwithUpload = limit;
+                }
             }
         }
 
@@ -137,6 +154,27 @@ namespace Tests
                 User.PersonalSettings.UserFirstName = "Changed here";
                 CommunicationManager.LoadClientSettings();
                 Assert.Equal("Sent", User.PersonalSettings.UserFirstName);
+            }
+        }
+
+        [Fact]
+        public void AnUpdateTheServerOffersIsDownloadedUnderItsName()
+        {
+            using (var standIn = new StandInServer())
+            {
+                StandInServer.SignIn("update");
+                File.WriteAllBytes(Path.Combine(standIn.Updates, "9.9.9.9.zip"), new byte[] { 1, 2, 3 });
+                var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "update-" + Guid.NewGuid().ToString("N"))).FullName;
+                try
+                {
+                    Assert.True(CommunicationManager.IsUpdateAvailable(out Version newest));
+                    Assert.True(CommunicationManager.DownloadUpdate(newest, Path.Combine(folder, newest + ".zip")));
+                    Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(folder, "9.9.9.9.zip")));
+                }
+                finally
+                {
+                    Directory.Delete(folder, true);
+                }
             }
         }
 

@@ -315,7 +315,10 @@ namespace Tests
             var lockFile = User.FileHandler.UpdateLockFile;
             var update = Path.Combine(Path.GetDirectoryName(lockFile.Replace('\\', '/')), "1.2.3.4");
             var clientUpdater = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "NXUpdater.exe");
+            var outside = Path.Combine(Path.GetTempPath(), "update-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(update);
+            Directory.CreateDirectory(outside);
+            Script(Path.Combine(outside, "NXUpdater.exe"), "");
             Script(Path.Combine(update, "NXUpdater.exe"), "[ -e \"$(echo \"$3\" | tr '\\\\' /)\" ] && echo \"$0 $1 $2\" > '" + marker + "'");
             File.Move(clientUpdater, clientUpdater + ".real");
             try
@@ -326,6 +329,8 @@ namespace Tests
                     var recorder = new Recorder();
                     var channel = OpenChannel(recorder);
                     channel.Join();
+                    // An update from outside the update folder is not taken.
+                    CommunicationManager.UpdateAvailable(outside);
                     CommunicationManager.UpdateAvailable(update);
 
                     recorder.WaitFor("ClientIsReady");
@@ -334,6 +339,7 @@ namespace Tests
                     Thread.Sleep(200);
                     Assert.Equal(Path.Combine(service.Folder, "NXUpdater.exe") + " UpdateProgram " + update, File.ReadAllText(marker).Trim());
                     Assert.Equal(lockFile, File.ReadAllText(clientMarker).Trim());
+                    Assert.True(File.Exists(Path.Combine(outside, "NXUpdater.exe")));
                     channel.Close();
                 }
             }
@@ -345,6 +351,7 @@ namespace Tests
                 File.Delete(clientMarker);
                 File.Delete(lockFile);
                 Directory.Delete(update, true);
+                Directory.Delete(outside, true);
             }
         }
 

@@ -17,24 +17,19 @@ namespace Tests
     /// </summary>
     internal sealed class StandInServer : IDisposable
     {
-        private readonly Process _process;
+        private Process _process;
+        private readonly int _port;
         private readonly string _store = Path.Combine(Path.GetTempPath(), "backupserver-" + Guid.NewGuid().ToString("N"));
 
         public StandInServer()
         {
             var free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
-            int port = ((IPEndPoint)free.LocalEndpoint).Port;
+            _port = ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
-            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "bin", "BackupServer.exe");
-            _process = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + port + " \"" + _store + "\"")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true
-            });
-            Assert.StartsWith("listening", _process.StandardOutput.ReadLine());
+            Start();
 
-            Configuration.System.ContactServer = "127.0.0.1:" + port;
+            Configuration.System.ContactServer = "127.0.0.1:" + _port;
             Configuration.System.GeneralTransferProtocol = (int)TransferProtocol.Http;
             Configuration.System.InternetPingAddresses = "127.0.0.1";
             // Saved, as the workers load the system settings file again when they start.
@@ -56,6 +51,25 @@ namespace Tests
         /// The blocks the server holds, as files of its store.
         /// </summary>
         public string[] Blocks => Directory.GetFiles(Path.Combine(_store, "blocks"), "*", SearchOption.AllDirectories);
+
+        /// <summary>
+        /// The folder whose &lt;version&gt;.zip files the server offers as updates.
+        /// </summary>
+        public string Updates => Directory.CreateDirectory(Path.Combine(_store, "update")).FullName;
+
+        /// <summary>
+        /// Starts the server on its port and store, also again after Stop.
+        /// </summary>
+        public void Start()
+        {
+            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "bin", "BackupServer.exe");
+            _process = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + _port + " \"" + _store + "\"")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            });
+            Assert.StartsWith("listening", _process.StandardOutput.ReadLine());
+        }
 
         public void Stop()
         {

@@ -786,11 +786,11 @@ namespace Backup
                         }
 
                         // While more than 70000 files wait for upload, scanning stops and checks
-                        // again every two minutes until the upload threads drain the list. The
-                        // pending folders are saved once, and IsSavedToBackupingFile keeps them
-                        // from being saved again on every check. The flag is reset before the next
-                        // ScanDirectory call.
-                        while (detectedFiles.ChangesToBackup.FilesToBackupCount > 70000)
+                        // again every two minutes until the upload threads drain the list or a
+                        // cancel comes. The pending folders are saved once, and
+                        // IsSavedToBackupingFile keeps them from being saved again on every check.
+                        // The flag is reset before the next ScanDirectory call.
+                        while (detectedFiles.ChangesToBackup.FilesToBackupCount > 70000 && !Cancel)
                         {
                             if (!detectedFiles.IsSavedToBackupingFile)
                             {
@@ -906,7 +906,8 @@ namespace Backup
                         lastNotConnected = currentDir.EndsWith(@"\") ? currentDir : currentDir + @"\";
                     }
 
-                    var children = Directory.GetDirectories(currentDir);
+                    // A folder gone locally has no children; it is handled below.
+                    var children = System.IO.Directory.Exists(currentDir) ? Directory.GetDirectories(currentDir) : new string[0];
                     foreach (var child in children)
                     {
                         if (UserConfiguration.BackupFilter.IsContainsFoldersToBackup(child))

@@ -376,7 +376,7 @@ namespace Backup
 
                 item.RewriteOriginal = rewrite;
                 string fileNameToRestore = RemoveWrongCharsFromName(item.Name);
-                if (oneFile && restorePath != "")
+                if (oneFile && !string.IsNullOrEmpty(restorePath))
                 {
                     item.PathToRestore = restorePath + "\\" + fileNameToRestore;
                     continue;
@@ -485,6 +485,7 @@ namespace Backup
                 // resumes.
                 if (Pause) fileToBackup.OnRestore = false;
             } while (thread.DeltaHandler.ErrorType != FailedBackupErrorType.ConnectionLost);
+            thread.IsFinished = true;
         }
 
         private void RestoreOneFile(BackupThread thread)
@@ -518,7 +519,7 @@ namespace Backup
                                 LogWriter.LogFileEvent(LogEntryType.Error, logEntry, LogDetailLevel.Verbose);
                                 ErrorHandler.Log(string.Format("Could not restore file {0} from server. Max size 4 GB in FAT32 file system", file.Path), ErrorLevel.Error);
                                 _fileList.Remove(file);
-                                FailedFiles.Add(new FilesStat(file.Path, 0) { ShortError = "Max size 4 GB in FAT32 file system", Error = "Max size 4 GB in FAT32 file system" });
+                                lock (FailedFiles) FailedFiles.Add(new FilesStat(file.Path, 0) { ShortError = "Max size 4 GB in FAT32 file system", Error = "Max size 4 GB in FAT32 file system" });
                                 return;
                             }
                         }
@@ -543,7 +544,7 @@ namespace Backup
 
                         LogWriter.LogFileEvent(LogEntryType.Restore, logEntry, LogDetailLevel.Normal);
                         restored = true;
-                        _successes++;
+                        Interlocked.Increment(ref _successes);
                         _fileList.Remove(file);
                     }
                     else
@@ -577,12 +578,12 @@ namespace Backup
             }
             else
             {
-                _failures++;
+                Interlocked.Increment(ref _failures);
                 _situation.Error();
                 LogWriter.LogFileEvent(LogEntryType.Error, logEntry, LogDetailLevel.Verbose);
                 ErrorHandler.Log(string.Format("Could not restore file {0} from server.", file.Path), ErrorLevel.Error);
                 Server.SendStatus("restoreerror", string.Format("{0}|Error: {1}", file.Name, thread.DeltaHandler.ErrorText));
-                FailedFiles.Add(new FilesStat(file.Path, 0)
+                lock (FailedFiles) FailedFiles.Add(new FilesStat(file.Path, 0)
                 {
                     ShortError = thread.DeltaHandler.ErrorType.ToString(),
                     Error = thread.DeltaHandler.ErrorText

@@ -46,7 +46,7 @@ namespace Communication
         /// <summary>
         /// _byteCount and _start are static, so every instance shares one throttling window and
         /// every upload in the process counts against the same limit. Both start at zero, so the
-        /// first window is measured from tick zero.
+        /// first throttled upload starts a new window.
         /// </summary>
         private static long _start = 0;
         /// <summary>
@@ -530,9 +530,10 @@ namespace Communication
                     if (response.Headers["Content-Disposition"] != null)
                     {
                         var dispositionHeader = response.Headers["Content-Disposition"];
-                        // The name is taken as everything after the first "=" in the header,
-                        // quotes and any later parameters included.
+                        // The name is taken from after the first "=" in the header, up to any
+                        // later parameter and without its quotes.
                         var headerFileName = dispositionHeader.Substring(dispositionHeader.IndexOf('=') + 1, dispositionHeader.Length - dispositionHeader.IndexOf('=') - 1);
+                        headerFileName = headerFileName.Split(';')[0].Trim().Trim('"');
                         // Path.GetFileName strips any directory parts from the server-supplied
                         // name, so the file lands directly in the target directory.
                         headerFileName = Path.GetFileName(headerFileName);
@@ -1098,19 +1099,20 @@ namespace Communication
             if (availableBandwidth <= 0 || bufferSizeInBytes <= 0)
                 return;
 
+            ResetLimit();
             _byteCount += bufferSizeInBytes;
 
-            //Ticks now.
+            //Milliseconds in this window.
             var elapsedMilliseconds = CurrentMilliseconds - _start;
             if (elapsedMilliseconds > 0)
             {
                 //calculate the current bps
-                if (_byteCount * 10000 * 1000 / elapsedMilliseconds <= availableBandwidth)
+                if (_byteCount * 1000 / elapsedMilliseconds <= availableBandwidth)
                     return;
 
                 //calculate the amount of time to sleep based on how much bytes we read.
                 var sleepMilliseconds =
-                    (int)(_byteCount * 10000 * 1000 / availableBandwidth - elapsedMilliseconds) / 10000;
+                    (int)(_byteCount * 1000 / availableBandwidth - elapsedMilliseconds);
 
                 // A delay of 1 ms or less is skipped, which also covers negative results when
                 // enough time has already passed.
@@ -1130,8 +1132,8 @@ namespace Communication
                 {
                     LogWriter.LogEntry(string.Format("Exception in HttpCommunication.Throttle: {0}", e.ToString()), LogDetailLevel.Verbose);
                 }
-                // The window resets only after a sleep, and only if more than a second has passed
-                // since _start.
+                // The window resets before each count and after a sleep, each time only if more
+                // than a second has passed since _start.
                 ResetLimit();
             }
         }

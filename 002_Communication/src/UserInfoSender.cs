@@ -10,7 +10,7 @@ namespace Communication
 {
    public class UserInfoSender
     {
-        private static SystemInfoSettings _settings;
+        private static SystemInfoSettings _settings = new SystemInfoSettings();
         /// <summary>
         /// Returns early unless the vendor matches case-insensitively, and again when a collect
         /// date is already recorded.

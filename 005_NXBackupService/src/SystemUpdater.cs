@@ -16,6 +16,13 @@ namespace NXBackupService
         public static void StartUpdate(string path)
         {
             LogWriter.LogEntry("Start update from :" + path, LogDetailLevel.Always);
+            // Only an update unpacked into the program's own update folder is run.
+            var updateFolder = Path.GetFullPath(Configuration.CurrentUserConfiguration.FileHandler.UpdateFolder.Replace('\\', Path.DirectorySeparatorChar));
+            if (!Path.GetFullPath(path.Replace('\\', Path.DirectorySeparatorChar)).StartsWith(updateFolder, StringComparison.OrdinalIgnoreCase))
+            {
+                LogWriter.LogEntry("Update refused, the folder is not in " + updateFolder, LogDetailLevel.Always);
+                return;
+            }
             _updaterPath = path;
             _updateThread = new Thread(UpdateProcess);
             _updateThread.Start();

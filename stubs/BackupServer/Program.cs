@@ -238,7 +238,7 @@ namespace BackupServer
                 response.StatusCode = reply.Status;
                 response.ContentType = reply.ContentType;
                 if (reply.FileName != null)
-                    response.AddHeader("Content-Disposition", "attachment; filename=" + reply.FileName);
+                    response.AddHeader("Content-Disposition", "attachment; filename=\"" + reply.FileName + "\"");
                 response.ContentLength64 = reply.Body.Length;
                 response.OutputStream.Write(reply.Body, 0, reply.Body.Length);
                 response.Close();

@@ -359,7 +359,7 @@ namespace Common.FileOperations
                 security.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null),
                                                                 FileSystemRights.FullControl,
                                                                 InheritanceFlags.None,
-                                                                PropagationFlags.InheritOnly,
+                                                                PropagationFlags.None,
                                                                 AccessControlType.Allow));
                 finfo.SetAccessControl(security);
             }
